@@ -1,0 +1,17 @@
+using System;
+
+namespace Sellevan.Core.Data
+{
+    /// <summary>
+    /// One equality or IN condition used by QueryOptions.WhereClause.
+    /// </summary>
+    [SerializableAttribute]
+    public class FilterField : DatabaseField
+    {
+        /// <summary>
+        /// An object[] value becomes an IN list. Any other value, null included, is matched with
+        /// "=".
+        /// </summary>
+        public object Value { get; set; }
+    }
+}

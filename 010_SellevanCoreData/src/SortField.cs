@@ -1,0 +1,13 @@
+using System;
+
+namespace Sellevan.Core.Data
+{
+    [SerializableAttribute]
+    public class SortField : DatabaseField
+    {
+        /// <summary>
+        /// When false, the column is sorted DESC.
+        /// </summary>
+        public bool IsAscending { get; set; }
+    }
+}
