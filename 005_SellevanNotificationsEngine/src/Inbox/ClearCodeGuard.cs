@@ -50,12 +50,12 @@ namespace Sellevan.Notifications.Engine.Inbox
         /// </summary>
         public void Count(ClearOutcome outcome)
         {
-            // Any outcome other than Success or WrongCode leaves the count unchanged.
+            // Any outcome other than Cleared or WrongCode leaves the count unchanged.
             lock (_gate)
             {
                 switch (outcome)
                 {
-                    case ClearOutcome.Success:
+                    case ClearOutcome.Cleared:
                         _wrongCodes = 0;
                         break;
                     case ClearOutcome.WrongCode:
