@@ -190,20 +190,20 @@ namespace Sellevan.LicencingServer.Client
         {
             if (ActiveLicenceKey == newKey)
             {
-                _log.Event(LogEventLevel.INFORMATION, "Licence Key Updated Key not Changed");
+                _log.Event(LogEventLevel.Information, "Licence Key Updated Key not Changed");
 
                 return AsyncHelper.RunSync(CheckLicence);
             }
 
-            _log.Event(LogEventLevel.INFORMATION, "Licence Key Updated and changed Checking new key ");
+            _log.Event(LogEventLevel.Information, "Licence Key Updated and changed Checking new key ");
 
             // Blocks on the server call. If deactivation fails or returns no model, an exception
             // or a null reference stops the key change before the new key is stored.
             DeActivateLicence(ActiveLicenceKey, Sku, Domain).GetAwaiter().GetResult();
-            _log.Event(LogEventLevel.INFORMATION, "Old Key " + LicenceKeyMask.Mask(ActiveLicenceKey) + " Deactivation Attempted ");
+            _log.Event(LogEventLevel.Information, "Old Key " + LicenceKeyMask.Mask(ActiveLicenceKey) + " Deactivation Attempted ");
             ActiveLicenceKey = newKey;
-            _log.Event(LogEventLevel.INFORMATION, "Set ActiveKey to " + LicenceKeyMask.Mask(ActiveLicenceKey) + " ");
-            _log.Event(LogEventLevel.INFORMATION, "Saving key to file " + LicenceKeyMask.Mask(ActiveLicenceKey) + " ");
+            _log.Event(LogEventLevel.Information, "Set ActiveKey to " + LicenceKeyMask.Mask(ActiveLicenceKey) + " ");
+            _log.Event(LogEventLevel.Information, "Saving key to file " + LicenceKeyMask.Mask(ActiveLicenceKey) + " ");
             var licenceModel = DbClient.Query(new QueryOptions
                 { CustomWhere = " Sku = '" + SqlEscape(Sku) + "' and Domain = '" + SqlEscape(Domain) + "' " }).FirstOrDefault();
             if (licenceModel != null)
@@ -215,7 +215,7 @@ namespace Sellevan.LicencingServer.Client
                 AsyncHelper.RunSync(() => DbClient.UpdateAsync(licenceModel));
             }
 
-            _log.Event(LogEventLevel.INFORMATION, "Checking Licence Key " + LicenceKeyMask.Mask(ActiveLicenceKey) + " ");
+            _log.Event(LogEventLevel.Information, "Checking Licence Key " + LicenceKeyMask.Mask(ActiveLicenceKey) + " ");
             return AsyncHelper.RunSync(CheckLicence);
         }
         
@@ -242,7 +242,7 @@ namespace Sellevan.LicencingServer.Client
                 if (versionInfos?.FirstOrDefault() != null)
                     jsonResponse = versionInfos.FirstOrDefault();
                 if (jsonResponse != null && jsonResponse.VersionInfo == null)
-                    _log.Event(LogEventLevel.WARNING,
+                    _log.Event(LogEventLevel.Warning,
                         $"GetVersionInfoAsync: response contained no update payload. Status: {jsonResponse.Status}, Message: {jsonResponse.ResponseMessage}");
             }
             catch (Exception e)
@@ -260,7 +260,7 @@ namespace Sellevan.LicencingServer.Client
         /// </summary>
         public async Task<LicenceViewModel> CheckLicence()
         {
-            _log.Event(LogEventLevel.DEBUG, "CheckLicence()");
+            _log.Event(LogEventLevel.Debug, "CheckLicence()");
             LicenceEntity = DbClient.Query(new QueryOptions
                     { CustomWhere = " Sku = '" + SqlEscape(Sku) + "' and Domain = '" + SqlEscape(Domain) + "' " })
                 .FirstOrDefault();
@@ -283,7 +283,7 @@ namespace Sellevan.LicencingServer.Client
                     result.LicenceKey = LicenceEntity.LicenceKey;
                     // The hash path does not start the daily check and does not set LicenceExpire.
                     Iset = true;
-                    _log.Event(LogEventLevel.DEBUG, "Hash used.");
+                    _log.Event(LogEventLevel.Debug, "Hash used.");
                     return result;
                 }
 
@@ -295,7 +295,7 @@ namespace Sellevan.LicencingServer.Client
                 {
                     /*Entity has the licence load it back into the ActiveKey
                     */
-                    _log.Event(LogEventLevel.DEBUG, "Using licence key from db persistent storage.");
+                    _log.Event(LogEventLevel.Debug, "Using licence key from db persistent storage.");
                     result = await LicenceRequestAsync(LicensingActions.ACTIVATE, LicenceEntity.LicenceKey, Sku, Domain);
                     // LicenceRequestAsync returns null when the response array is empty, and this
                     // line would then throw.
@@ -310,7 +310,7 @@ namespace Sellevan.LicencingServer.Client
                         LicenceEntity.UpdatedAt = DateTime.Now;
                         await DbClient.UpdateAsync(LicenceEntity);
                         StartDailyCheck(ActiveLicenceKey);
-                        _log.Event(LogEventLevel.DEBUG, "Activated via licence entity's licence key: " +
+                        _log.Event(LogEventLevel.Debug, "Activated via licence entity's licence key: " +
                                                           LicenceKeyMask.Mask(LicenceEntity.LicenceKey) + " ");
                         return result;
                     }
@@ -319,7 +319,7 @@ namespace Sellevan.LicencingServer.Client
 
             // This log message is also written when a row exists but its key was empty, did not
             // match, or failed activation.
-            _log.Event(LogEventLevel.DEBUG,
+            _log.Event(LogEventLevel.Debug,
                 "No entity found. Using ActiveLicenceKey field: " + LicenceKeyMask.Mask(ActiveLicenceKey) + ".");
             result = await LicenceRequestAsync(LicensingActions.ACTIVATE, ActiveLicenceKey, Sku, Domain);
             if (result.IsSuccess)
@@ -408,7 +408,7 @@ namespace Sellevan.LicencingServer.Client
             if (string.IsNullOrEmpty(LicenceEntity.LicenceKey))
             {
                 // A hash exists but was never bound to a key - never gate on it alone.
-                _log.Event(LogEventLevel.INFORMATION,
+                _log.Event(LogEventLevel.Information,
                     "Cached licence has no key; revalidating with the server.");
                 return false;
             }
@@ -420,7 +420,7 @@ namespace Sellevan.LicencingServer.Client
 
             // A hash exists but the cached entity was validated with a different key:
             // do not grant this (possibly new) key the prior key's resources.
-            _log.Event(LogEventLevel.INFORMATION,
+            _log.Event(LogEventLevel.Information,
                 "Cached licence was validated with a different key; not using it.");
             return false;
         }
@@ -569,7 +569,7 @@ namespace Sellevan.LicencingServer.Client
         /// </summary>
         private async void CheckNow(object sender, EventArgs e)
         {
-            _log.Event(LogEventLevel.DEBUG, "Daily Check in Start ");
+            _log.Event(LogEventLevel.Debug, "Daily Check in Start ");
             if (_disposed) return;
 
             
@@ -580,17 +580,17 @@ namespace Sellevan.LicencingServer.Client
                 {
                     
                     
-                    case CheckInFullRequestType.Internal:
-                        _log.Event(LogEventLevel.DEBUG, "Daily Check in Successful");
+                    case CheckInFullRequestType.MagicKey:
+                        _log.Event(LogEventLevel.Debug, "Daily Check in Successful");
                         break;
-                    case CheckInFullRequestType.Remote:
+                    case CheckInFullRequestType.ServerRequest:
                         if (checkInResult.IsSuccess)
                         {
-                            _log.Event(LogEventLevel.DEBUG, "Daily Check in Successful - Server Checkin Successful");
+                            _log.Event(LogEventLevel.Debug, "Daily Check in Successful - Server Checkin Successful");
                             if (FailedDays > 0)
                             {
                                 FailedDays = 00; //Reset Grace period Start
-                                _log.Event(LogEventLevel.DEBUG,
+                                _log.Event(LogEventLevel.Debug,
                                     "Daily Check in Successful - Reset Failed Checkin Counter");
                             }
 
@@ -602,7 +602,7 @@ namespace Sellevan.LicencingServer.Client
                         // DemoExpired.
                         if (ActiveLicenceKey.Contains("DEMO")) //Handle Expired Demo Here
                         {
-                            _log.Event(LogEventLevel.INFORMATION,
+                            _log.Event(LogEventLevel.Information,
                                 "Demo Licence Expired for " + LicenceKeyMask.Mask(ActiveLicenceKey) );
                             
                             Console.WriteLine("Demo Licence Expired for " + LicenceKeyMask.Mask(ActiveLicenceKey) );
@@ -623,16 +623,16 @@ namespace Sellevan.LicencingServer.Client
 
                             break;
                         }
-                        _log.Event(LogEventLevel.DEBUG, "Licence Server Checkin Responded Licence Expired or Deactivated ");
+                        _log.Event(LogEventLevel.Debug, "Licence Server Checkin Responded Licence Expired or Deactivated ");
                         DisableLicence();
 
                         break;
-                    case CheckInFullRequestType.ConnectionFailed:
+                    case CheckInFullRequestType.Failed:
                         // PERP keys only count failures and raise CheckInFailed; the grace period
                         // never disables them.
                         if (ActiveLicenceKey.Contains("PERP"))
                         {
-                            _log.Event(LogEventLevel.INFORMATION,
+                            _log.Event(LogEventLevel.Information,
                                 $"PERP Licence Check In Failed for {FailedDays} ");
                             FailedDays++;
                             OnLicenceCheckInFailed();
@@ -643,7 +643,7 @@ namespace Sellevan.LicencingServer.Client
                         if (FailedDays >= GRACE_PERIOD) DisableLicence();
                         else
                         {
-                            _log.Event(LogEventLevel.INFORMATION,
+                            _log.Event(LogEventLevel.Information,
                                 $"Licence Check In Failed for {FailedDays} ");
                             FailedDays++;
                             OnLicenceCheckInFailed();
@@ -662,7 +662,7 @@ namespace Sellevan.LicencingServer.Client
         /// </summary>
         private void DisableLicence()
         {
-            _log.Event(LogEventLevel.INFORMATION,
+            _log.Event(LogEventLevel.Information,
                 "Licence Expired " + LicenceKeyMask.Mask(ActiveLicenceKey) + " Clearing Key");
             var licenceModel = DbClient.Query(new QueryOptions
                     { CustomWhere = " Sku = '" + SqlEscape(Sku) + "' and Domain = '" + SqlEscape(Domain) + "' " })
@@ -728,8 +728,8 @@ namespace Sellevan.LicencingServer.Client
 
         
         /// <summary>
-        /// The outcome is Internal when the key is the key-3 hash, Remote when the server answered,
-        /// and ConnectionFailed on an exception or a null response. A blank identifier returns
+        /// The outcome is MagicKey when the key is the key-3 hash, ServerRequest when the server answered,
+        /// and Failed on an exception or a null response. A blank identifier returns
         /// IsSuccess false with the default CheckType.
         /// </summary>
         private async Task<CheckInFullResult> CheckInFull(string licenceKey, string hardwareId,
@@ -745,7 +745,7 @@ namespace Sellevan.LicencingServer.Client
             if (licenceKey == hash)
             {
                 checkInResult.IsSuccess = true;
-                checkInResult.CheckType = CheckInFullRequestType.Internal;
+                checkInResult.CheckType = CheckInFullRequestType.MagicKey;
                 return checkInResult;
             }
 
@@ -756,15 +756,15 @@ namespace Sellevan.LicencingServer.Client
                 if (licenceModel != null)
                 {
                     checkInResult.IsSuccess = licenceModel.IsSuccess;
-                    checkInResult.CheckType = CheckInFullRequestType.Remote;
+                    checkInResult.CheckType = CheckInFullRequestType.ServerRequest;
                     return checkInResult;
                 }
 
-                checkInResult.CheckType = CheckInFullRequestType.ConnectionFailed;
+                checkInResult.CheckType = CheckInFullRequestType.Failed;
             }
             catch (Exception)
             {
-                checkInResult.CheckType = CheckInFullRequestType.ConnectionFailed;
+                checkInResult.CheckType = CheckInFullRequestType.Failed;
             }
 
             return checkInResult;
