@@ -401,7 +401,7 @@ namespace Sellevan.Crestron.Cws
         public void RegisterHandler(string url, Action<IHttpCwsRequest, IHttpCwsResponse> handler)
         {
             // A route registered without naming an access level requires a sign-in.
-            RegisterHandler(url, handler, RouteAccess.ForSignIn);
+            RegisterHandler(url, handler, RouteAccess.Session);
         }
 
 
@@ -443,14 +443,14 @@ namespace Sellevan.Crestron.Cws
             SessionState session = null;
             // The session cookie is only read for routes that need a sign-in. Other access levels
             // are decided without one.
-            if (routeHandler.Access == RouteAccess.ForSignIn)
+            if (routeHandler.Access == RouteAccess.Session)
             {
                 session = ReadSession(context);
             }
 
             // The same-origin check only applies to sign-in routes. For other access levels this
             // argument is always true.
-            bool signalMayPass = routeHandler.Access != RouteAccess.ForSignIn
+            bool signalMayPass = routeHandler.Access != RouteAccess.Session
                                  || SameOrigin(context);
 
             var decision = RouteGate.Decide(
@@ -463,21 +463,21 @@ namespace Sellevan.Crestron.Cws
             switch (decision)
             {
                 case GateDecision.SignInRequired:
-                    WriteJson(context, 401, ApiStatus.Fail, Reason("signin-required"));
+                    WriteJson(context, 401, ApiStatus.fail, Reason("signin-required"));
                     return false;
 
                 case GateDecision.CrossOrigin:
                     _log.Event(LogEventLevel.Information,
                         $"Refused {request.HttpMethod} {routeHandler.Url} from {request.UserHostAddress}: " +
                         "sent by another site");
-                    WriteJson(context, 403, ApiStatus.Fail, Reason("cross-origin"));
+                    WriteJson(context, 403, ApiStatus.fail, Reason("cross-origin"));
                     return false;
 
                 case GateDecision.Forbidden:
                     _log.Event(LogEventLevel.Information,
                         $"Refused {request.HttpMethod} {routeHandler.Url} from {request.UserHostAddress}: " +
                         "only the processor may call it");
-                    WriteJson(context, 403, ApiStatus.Fail, Reason("forbidden"));
+                    WriteJson(context, 403, ApiStatus.fail, Reason("forbidden"));
                     return false;
 
                 default:
@@ -508,7 +508,7 @@ namespace Sellevan.Crestron.Cws
             {
                 _log.Event(LogEventLevel.Information,
                     $"Refused a sign-in from {request.UserHostAddress}: sent by another site");
-                WriteJson(context, 403, ApiStatus.Fail, Reason("cross-origin"));
+                WriteJson(context, 403, ApiStatus.fail, Reason("cross-origin"));
                 return;
             }
 
@@ -517,7 +517,7 @@ namespace Sellevan.Crestron.Cws
             SignInService signIn = SignIn();
             SignInResult result = signIn != null
                 ? signIn.SignIn(user, password, request.IsSecureConnection || AllowHttp)
-                : new SignInResult(SignInOutcome.ServiceUnavailable, null, null, null, null);
+                : new SignInResult(SignInOutcome.Unavailable, null, null, null, null);
             // A missing username is shown as an empty name rather than failing.
             string who = $"'{(user ?? string.Empty).Trim()}' from {request.UserHostAddress}";
 
@@ -531,16 +531,16 @@ namespace Sellevan.Crestron.Cws
                     SetSessionCookie(context, result.Token, result.Claims);
                     // Only a successful sign-in returns here. Every other outcome falls through to
                     // the shared failure reply below.
-                    WriteJson(context, 200, ApiStatus.Success, SessionData(result.Claims, signIn.Policy));
+                    WriteJson(context, 200, ApiStatus.success, SessionData(result.Claims, signIn.Policy));
                     return;
 
-                case SignInOutcome.InvalidCredentials:
+                case SignInOutcome.Invalid:
                     _log.Event(LogEventLevel.Information,
                         $"Sign-in refused: {who}, wrong username or password " +
                         $"({result.AttemptsLeft} tries left before a pause)");
                     break;
 
-                case SignInOutcome.NotAuthorised:
+                case SignInOutcome.NotAllowed:
                     _log.Event(LogEventLevel.Information,
                         $"Sign-in refused: {who}, not an administrator or in the processor's SELLEVAN group");
                     break;
@@ -549,11 +549,11 @@ namespace Sellevan.Crestron.Cws
                     _log.Event(LogEventLevel.Information, $"Sign-in refused: {who}, paused after wrong passwords");
                     break;
 
-                case SignInOutcome.ServiceUnavailable:
+                case SignInOutcome.Unavailable:
                     _log.Event(LogEventLevel.Error, $"Sign-in failed: {who}, the processor's account check is unavailable");
                     break;
 
-                case SignInOutcome.InsecureConnection:
+                case SignInOutcome.HttpsRequired:
                     _log.Event(LogEventLevel.Information, $"Sign-in refused: {who}, sent over http");
                     break;
             }
@@ -578,7 +578,7 @@ namespace Sellevan.Crestron.Cws
             // The HTTP status comes from the result. Only an unavailable account check is reported
             // as an error rather than a fail.
             WriteJson(context, result.StatusCode,
-                result.Outcome == SignInOutcome.ServiceUnavailable ? ApiStatus.Error : ApiStatus.Fail,
+                result.Outcome == SignInOutcome.Unavailable ? ApiStatus.error : ApiStatus.fail,
                 data);
         }
 
@@ -595,7 +595,7 @@ namespace Sellevan.Crestron.Cws
 
             if (!SameOrigin(context))
             {
-                WriteJson(context, 403, ApiStatus.Fail, Reason("cross-origin"));
+                WriteJson(context, 403, ApiStatus.fail, Reason("cross-origin"));
                 return;
             }
 
@@ -616,7 +616,7 @@ namespace Sellevan.Crestron.Cws
             context.Response.Headers.Add("Set-Cookie",
                 "sellevan_session_http=; Path=/; HttpOnly; SameSite=Strict; Max-Age=0");
 
-            WriteJson(context, 200, ApiStatus.Success, new Dictionary<string, object> { { "signedIn", false } });
+            WriteJson(context, 200, ApiStatus.success, new Dictionary<string, object> { { "signedIn", false } });
         }
 
 
@@ -639,7 +639,7 @@ namespace Sellevan.Crestron.Cws
                 SetSessionCookie(context, session.RefreshedToken, session.Claims);
             }
 
-            WriteJson(context, 200, ApiStatus.Success, data);
+            WriteJson(context, 200, ApiStatus.success, data);
         }
 
 
@@ -660,7 +660,7 @@ namespace Sellevan.Crestron.Cws
             SessionState session = ReadSession(context);
 
             var decision = RouteGate.Decide(
-                RouteAccess.ForSignIn,
+                RouteAccess.Session,
                 session != null,
                 SameOrigin(context),
                 request.UserHostAddress,
@@ -670,14 +670,14 @@ namespace Sellevan.Crestron.Cws
             // session when sign-in is not required.
             if (decision == GateDecision.SignInRequired)
             {
-                WriteJson(context, 401, ApiStatus.Fail, Reason("signin-required"));
+                WriteJson(context, 401, ApiStatus.fail, Reason("signin-required"));
                 return;
             }
             if (decision == GateDecision.CrossOrigin)
             {
                 _log.Event(LogEventLevel.Information,
                     $"Refused a security settings change from {request.UserHostAddress}: sent by another site");
-                WriteJson(context, 403, ApiStatus.Fail, Reason("cross-origin"));
+                WriteJson(context, 403, ApiStatus.fail, Reason("cross-origin"));
                 return;
             }
 
@@ -689,7 +689,7 @@ namespace Sellevan.Crestron.Cws
             // A GET only reads the settings.
             if (!isChange)
             {
-                WriteJson(context, 200, ApiStatus.Success, SettingsData());
+                WriteJson(context, 200, ApiStatus.success, SettingsData());
                 return;
             }
 
@@ -726,14 +726,14 @@ namespace Sellevan.Crestron.Cws
             catch (Exception ex)
             {
                 _log.Event(LogEventLevel.Error, $"Could not save the security settings: {ex.Message}");
-                WriteJson(context, 500, ApiStatus.Error, Reason("unavailable"));
+                WriteJson(context, 500, ApiStatus.error, Reason("unavailable"));
                 return;
             }
 
             // When Apply gives null, the body was not accepted and nothing was saved.
             if (updatedSettings == null)
             {
-                WriteJson(context, 400, ApiStatus.Fail, Reason("bad-request"));
+                WriteJson(context, 400, ApiStatus.fail, Reason("bad-request"));
                 return;
             }
 
@@ -749,7 +749,7 @@ namespace Sellevan.Crestron.Cws
                     $"Security: http sign-in {(updatedSettings.AllowHttp ? "ALLOWED" : "refused")} for {_cwsPath} by {who}");
             }
 
-            WriteJson(context, 200, ApiStatus.Success, SettingsData());
+            WriteJson(context, 200, ApiStatus.success, SettingsData());
             // The event is raised after the reply is written, so a handler cannot delay or alter
             // the response. Handlers get a copy.
             RaiseSettingsChanged(updatedSettings.Copy());
