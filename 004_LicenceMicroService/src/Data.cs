@@ -51,7 +51,7 @@ public class Data
     /// Serialized as "WebComponents", not under the property name. The constructor sets it, so it
     /// starts out non-null.
     /// </summary>
-    [JsonProperty(nameof(WebComponents))]
+    [JsonProperty("WebComponents")]
     public ProductWebComponents ProductWebComponents { get; set; }
 
     /// <summary>

@@ -7,7 +7,8 @@ using Crestron.SimplSharp;
 using Sellevan.Cws.Interfaces;
 using Sellevan.Core.Utils;
 using Sellevan.Licencing.Common.Models;
-using Sellevan.LicenceMicroService.Deploy;
+using Sellevan.Chome.Deploy;
+using Sellevan.Cws;
 using Sellevan.LicencingServer.Client;
 using Sellevan.Logging.Abstractions;
 using LCCommon;
@@ -444,7 +445,7 @@ namespace Sellevan.LicenceMicroService
             // with Iset false gives false. Both Contains checks are case-sensitive. Magic,
             // DaysSinceLastCheckIn, LicenceWarning and LicenceType are always false or 0.
             // ProductData stays null until some version fetch has succeeded.
-            var summary = new LicenceSummary
+            var summary = new Data
             {
                 Magic = false,
                 Pset = Client.ActiveLicenceKey?.Contains("PERP") == true && Client.Iset,
