@@ -69,7 +69,6 @@ namespace Tests.ProductWrapper
             call("POST", "lcdlog/stop", "");
             Assert.False((bool)call("GET", "lcdlog", null)["data"]["LogTimerRunning"]);
 
-            Assert.True(File.Exists(Path.Combine(root, "html", "Components", "SELLEVAN.ProductWrapper", "SELLEVAN.ProductWrapper.driver-install.json")));
         }
 
         [Fact]

@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Text;
 using Crestron.SimplSharp;
 using Sellevan.Cws.Auth;
-using Sellevan.Cws.Extensions;
 using Sellevan.Cws.Interfaces;
 using Sellevan.Crestron.Cws;
 using Sellevan.Notifications.Engine.Api;
@@ -30,9 +29,9 @@ namespace Sellevan.Chome.Notifications
                 {
                     // Copied per iteration so each handler closure keeps its own route name.
                     var name = routeName;
-                    // Routes that check their own token are registered for management-token
-                    // access; the rest stay behind the room's local gate.
-                    var access = NotificationsApi.ChecksOwnToken(name) ? RouteAccess.ManagementToken : RouteAccess.RoomLocal;
+                    // Routes that check their own token are registered for token access; the rest
+                    // need a signed-in session.
+                    var access = NotificationsApi.ChecksOwnToken(name) ? RouteAccess.Token : RouteAccess.Session;
                     controller.RegisterHandler(name, (request, response) => Serve(name, request, response), access);
                 }
             }

@@ -8,7 +8,6 @@ using Sellevan.Licencing.Common.Models;
 using Sellevan.Licencing.Common.Models.Enums;
 using Sellevan.Logging.Abstractions;
 using Sellevan.LicencingServer.Client;
-using Sellevan.Chome.Notifications.Logging;
 using Newtonsoft.Json.Linq;
 using System.Diagnostics;
 using System.Net.Http;
