@@ -20,13 +20,13 @@ namespace Tests.Driver
 {
     public class DriverTests
     {
-        private static string NewId()
+        internal static string NewId()
         {
             return Host.Run + Guid.NewGuid().ToString("N").Substring(0, 6);
         }
 
         /// <summary>The driver's own folder, with files written there before it starts.</summary>
-        private static string Folder(string id, NotificationSettings settings = null, InboxState inbox = null)
+        internal static string Folder(string id, NotificationSettings settings = null, InboxState inbox = null)
         {
             var folder = Path.Combine(Host.Root, "user/Data/ThirdParty/SELLEVAN/notifications-" + id);
             Directory.CreateDirectory(folder);
@@ -36,14 +36,14 @@ namespace Tests.Driver
             return folder;
         }
 
-        private static DriverController Start(string id, string key = "")
+        internal static DriverController Start(string id, string key = "")
         {
             var controller = new NotificationsEntryPoint().CreateDriverControllerInstance(new DriverControllerCreationArgs(id, "Hall"));
             controller.Configure(new Dictionary<string, string> { [NotificationsEntity.LicenceKeySetting] = key });
             return controller;
         }
 
-        private static NotificationsEntity StartEntity(string id)
+        internal static NotificationsEntity StartEntity(string id)
         {
             var args = new DriverControllerCreationArgs(id, "Hall");
             var entity = new NotificationsEntity(args, DriverImplementationResources.FromCreationArgs(args, typeof(NotificationsEntryPoint)));

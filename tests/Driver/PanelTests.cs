@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK;
-using Newtonsoft.Json;
 using Sellevan.Chome.Notifications;
 using Sellevan.Notifications.Engine.Delivery;
 using Sellevan.Notifications.Engine.Inbox;
@@ -16,9 +15,9 @@ namespace Tests.Driver
 {
     public class PanelTests
     {
-        private static DriverController Driver(out string id)
+        private static DriverController Driver()
         {
-            id = Host.Run + Guid.NewGuid().ToString("N").Substring(0, 6);
+            var id = DriverTests.NewId();
             var settings = new NotificationSettings
             {
                 Inbox = { ClearCode = "1234" },
@@ -35,13 +34,8 @@ namespace Tests.Driver
                     new InboxMessage { Id = 3, Subject = "Heater on", Level = "info", Time = now.AddMinutes(-1) }
                 }
             };
-            var folder = System.IO.Path.Combine(Host.Root, "user/Data/ThirdParty/SELLEVAN/notifications-" + id);
-            System.IO.Directory.CreateDirectory(folder);
-            System.IO.File.WriteAllText(System.IO.Path.Combine(folder, "settings.json"), JsonConvert.SerializeObject(settings));
-            System.IO.File.WriteAllText(System.IO.Path.Combine(folder, "inbox.json"), JsonConvert.SerializeObject(inbox));
-            var controller = new NotificationsEntryPoint().CreateDriverControllerInstance(new DriverControllerCreationArgs(id, "Hall"));
-            controller.Configure(new Dictionary<string, string>());
-            return controller;
+            DriverTests.Folder(id, settings, inbox);
+            return DriverTests.Start(id);
         }
 
         private static DriverEntityCommandResult Run(DriverController controller, string command, string value = null)
@@ -52,7 +46,7 @@ namespace Tests.Driver
         [Fact]
         public void Job_OpenARow_RunItsButton_RaisesTheEvent()
         {
-            var controller = Driver(out _);
+            var controller = Driver();
             Assert.Empty(InboxPanel.DuplicateIds(controller.GetUiDefinition()));
             var raised = new List<string>();
             controller.Subscribe("CloseDoor", e => raised.Add(e.Id));
@@ -73,7 +67,7 @@ namespace Tests.Driver
         [Fact]
         public void ClearOpen_ProtectedNeedsTheCode_AndFiveWrongCodesLock()
         {
-            var controller = Driver(out _);
+            var controller = Driver();
             Run(controller, "open1");
             Run(controller, "clearCode", "0000");
             Run(controller, "clearOpen");
@@ -99,10 +93,7 @@ namespace Tests.Driver
         public void TemplateCommand_RefusedUnlicensed_AndBehindTheCheckSendsWithTheRoom()
         {
             var receiver = new Receiver();
-            var id = Host.Run + Guid.NewGuid().ToString("N").Substring(0, 6);
-            var args = new DriverControllerCreationArgs(id, "Hall");
-            var entity = new NotificationsEntity(args, DriverImplementationResources.FromCreationArgs(args, typeof(NotificationsEntryPoint)));
-            entity.ApplyConfiguration(new Dictionary<string, string>());
+            var entity = DriverTests.StartEntity(DriverTests.NewId());
             var settings = entity.GetConfig();
             settings.Endpoints.Add(new Endpoint { Id = "hook", Name = "Hook", Url = receiver.Url + "hook" });
             settings.Templates.Add(new Template { Id = "door", Name = "Door", Subject = "Door in {room}", EndpointIds = { "hook" } });
