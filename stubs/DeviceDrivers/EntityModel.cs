@@ -31,14 +31,6 @@ namespace Crestron.DeviceDrivers.EntityModel.Data
     {
         public DriverEntityLocalizedString(string text)
         {
-            Text = text;
-        }
-
-        public string Text { get; }
-
-        public override string ToString()
-        {
-            return Text;
         }
     }
 
@@ -68,31 +60,21 @@ namespace Crestron.DeviceDrivers.EntityModel.Data
         }
     }
 
+    // The definitions and metadata are taken as a driver builds them; the stand-in host reads
+    // none of them.
     public class DriverEntityTypeDefinition
     {
         public DriverEntityTypeDefinition(DriverEntityValueType type, DriverEntityValueType itemType, object objectType)
         {
-            Type = type;
         }
-
-        public DriverEntityValueType Type { get; }
     }
 
     public class DriverEntityPropertyDefinition
     {
-        private DriverEntityPropertyDefinition(DriverEntityValueType type, DriverEntityLocalizedString friendlyName)
-        {
-            Type = type;
-            FriendlyName = friendlyName;
-        }
-
-        public DriverEntityValueType Type { get; }
-        public DriverEntityLocalizedString FriendlyName { get; }
-
         public static DriverEntityPropertyDefinition Create(DriverEntityValueType type, DriverEntityValueType itemType, object objectType,
             DriverEntityLocalizedString friendlyName, object description, object minimum, object maximum, object step, object units, object values)
         {
-            return new DriverEntityPropertyDefinition(type, friendlyName);
+            return new DriverEntityPropertyDefinition();
         }
     }
 
@@ -100,22 +82,14 @@ namespace Crestron.DeviceDrivers.EntityModel.Data
     {
         public DriverEntityPropertyMetadata(bool isWritable, bool isReadable, bool isProgrammable)
         {
-            IsReadable = isReadable;
         }
-
-        public bool IsReadable { get; }
     }
 
     public class DriverEntityParameterDefinition
     {
         public DriverEntityParameterDefinition(DriverEntityLocalizedString friendlyName, object description, DriverEntityTypeDefinition type)
         {
-            FriendlyName = friendlyName;
-            Type = type;
         }
-
-        public DriverEntityLocalizedString FriendlyName { get; }
-        public DriverEntityTypeDefinition Type { get; }
     }
 
     public class DriverEntityCommandDefinition
@@ -123,42 +97,28 @@ namespace Crestron.DeviceDrivers.EntityModel.Data
         public DriverEntityCommandDefinition(IDictionary<string, DriverEntityParameterDefinition> parameters, object result, object description,
             DriverEntityLocalizedString friendlyName)
         {
-            Parameters = parameters;
-            FriendlyName = friendlyName;
         }
-
-        public IDictionary<string, DriverEntityParameterDefinition> Parameters { get; }
-        public DriverEntityLocalizedString FriendlyName { get; }
     }
 
     public class DriverEntityCommandMetadata
     {
         public DriverEntityCommandMetadata(bool isProgrammable, bool isHidden)
         {
-            IsProgrammable = isProgrammable;
         }
-
-        public bool IsProgrammable { get; }
     }
 
     public class DriverEntityEventDefinition
     {
         public DriverEntityEventDefinition(IDictionary<string, DriverEntityPropertyDefinition> properties, DriverEntityLocalizedString friendlyName)
         {
-            FriendlyName = friendlyName;
         }
-
-        public DriverEntityLocalizedString FriendlyName { get; }
     }
 
     public class DriverEntityEventMetadata
     {
         public DriverEntityEventMetadata(bool isProgrammable, string[] tags)
         {
-            IsProgrammable = isProgrammable;
         }
-
-        public bool IsProgrammable { get; }
     }
 
     /// <summary>One raising of an event, named by the event's id.</summary>

@@ -4,7 +4,6 @@
 // UI definition, read a property, run a command and subscribe to an event.
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using Crestron.DeviceDrivers.EntityModel;
 using Crestron.DeviceDrivers.EntityModel.Data;
 
@@ -28,19 +27,12 @@ namespace Crestron.DeviceDrivers.SDK
         public string RoomName { get; }
     }
 
-    /// <summary>The driver assembly whose embedded resources belong to a driver.</summary>
+    /// <summary>The resources a driver carries; the stand-in host reads none of them.</summary>
     public class DriverImplementationResources
     {
-        private DriverImplementationResources(Assembly assembly)
-        {
-            Assembly = assembly;
-        }
-
-        public Assembly Assembly { get; }
-
         public static DriverImplementationResources FromCreationArgs(DriverControllerCreationArgs args, Type driverType)
         {
-            return new DriverImplementationResources(driverType.Assembly);
+            return new DriverImplementationResources();
         }
     }
 
@@ -83,12 +75,7 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
     {
         protected EventInstance(DriverEntityEventDefinition definition, DriverEntityEventMetadata metadata)
         {
-            Definition = definition;
-            Metadata = metadata;
         }
-
-        public DriverEntityEventDefinition Definition { get; }
-        public DriverEntityEventMetadata Metadata { get; }
 
         public abstract Action Subscribe(object instance, Action<DriverEntityEvent> eventHandler, EntityTypeLookup typeLookup);
     }
@@ -97,14 +84,7 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
     {
         protected CommandInstance(string id, DriverEntityCommandDefinition definition, DriverEntityCommandMetadata metadata, string[] parameterNames)
         {
-            CommandId = id;
-            Definition = definition;
-            Metadata = metadata;
         }
-
-        public string CommandId { get; }
-        public DriverEntityCommandDefinition Definition { get; }
-        public DriverEntityCommandMetadata Metadata { get; }
 
         public abstract void Execute(object instance, IDictionary<string, DriverEntityValue> args, EntityTypeLookup lookup, Action<DriverEntityCommandResult> callback);
     }
@@ -113,12 +93,7 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
     {
         protected PropertyInstance(DriverEntityPropertyDefinition definition, DriverEntityPropertyMetadata metadata)
         {
-            Definition = definition;
-            Metadata = metadata;
         }
-
-        public DriverEntityPropertyDefinition Definition { get; }
-        public DriverEntityPropertyMetadata Metadata { get; }
 
         public abstract DriverEntityValue? GetValue(object instance, EntityTypeLookup lookup);
     }
