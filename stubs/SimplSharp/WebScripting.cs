@@ -1,7 +1,8 @@
 // Stand-in for the Crestron processor's web server (Crestron.SimplSharp.WebScripting): an
 // HttpListener on http://127.0.0.1:<CRESTRON_CWS_PORT>/cws/<path>/, loopback and plain HTTP only.
 // Every request for an added route raises ReceivedRequestEvent with a context over the
-// listener's request and response.
+// listener's request and response. Like the processor's own web server, the same port also
+// serves the files of the processor's html folder, $CRESTRON_ROOT/html/, at its root.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -35,6 +36,18 @@ namespace Crestron.SimplSharp.WebScripting
 
     public class HttpCwsServer : IDisposable
     {
+        private static readonly object WebRootLock = new object();
+        private static readonly Dictionary<string, string> ContentTypes = new Dictionary<string, string>
+        {
+            { ".html", "text/html; charset=utf-8" },
+            { ".js", "text/javascript; charset=utf-8" },
+            { ".css", "text/css; charset=utf-8" },
+            { ".json", "application/json; charset=utf-8" },
+            { ".svg", "image/svg+xml" },
+            { ".png", "image/png" }
+        };
+        private static HttpListener _webRoot;
+
         private readonly string _path;
         private readonly List<Regex> _routes = new List<Regex>();
         private HttpListener _listener;
@@ -57,6 +70,7 @@ namespace Crestron.SimplSharp.WebScripting
 
         public bool Register()
         {
+            ServeWebRoot();
             _listener = new HttpListener();
             _listener.Prefixes.Add("http://127.0.0.1:" + CrestronEthernetHelper.WebServerPort + "/cws" + _path + "/");
             _listener.Start();
@@ -66,17 +80,8 @@ namespace Crestron.SimplSharp.WebScripting
 
         private void Received(IAsyncResult result)
         {
-            var listener = (HttpListener)result.AsyncState;
-            HttpListenerContext raw;
-            try
-            {
-                raw = listener.EndGetContext(result);
-                listener.BeginGetContext(Received, listener);
-            }
-            catch (Exception)
-            {
-                return; // stopped
-            }
+            var raw = Next(result, Received);
+            if (raw == null) return;
 
             var context = new HttpCwsContext(raw, raw.Request.Url.AbsolutePath.Substring("/cws".Length));
             var route = context.Request.Path.Substring(_path.Length).Trim('/');
@@ -99,6 +104,66 @@ namespace Crestron.SimplSharp.WebScripting
             finally
             {
                 context.Response.End();
+            }
+        }
+
+        // The request that has come, with the listener already waiting for the next; null once stopped.
+        private static HttpListenerContext Next(IAsyncResult result, AsyncCallback callback)
+        {
+            var listener = (HttpListener)result.AsyncState;
+            try
+            {
+                var context = listener.EndGetContext(result);
+                listener.BeginGetContext(callback, listener);
+                return context;
+            }
+            catch (Exception)
+            {
+                return null; // stopped
+            }
+        }
+
+        // One listener for the html folder, shared by every CWS server on the port; the longer
+        // /cws/<path>/ prefixes take their own requests.
+        private static void ServeWebRoot()
+        {
+            lock (WebRootLock)
+            {
+                if (_webRoot != null) return;
+                var listener = new HttpListener();
+                listener.Prefixes.Add("http://127.0.0.1:" + CrestronEthernetHelper.WebServerPort + "/");
+                listener.Start();
+                listener.BeginGetContext(ServeFile, listener);
+                _webRoot = listener;
+            }
+        }
+
+        private static void ServeFile(IAsyncResult result)
+        {
+            var context = Next(result, ServeFile);
+            if (context == null) return;
+
+            var response = new HttpCwsResponse(context.Response);
+            try
+            {
+                var root = Path.Combine(CrestronIO.Directory.GetApplicationRootDirectory(), "html");
+                var file = Path.Combine(root, Uri.UnescapeDataString(context.Request.Url.AbsolutePath).TrimStart('/'));
+                if (context.Request.HttpMethod == "GET" && File.Exists(file))
+                {
+                    var bytes = File.ReadAllBytes(file);
+                    response.ContentType = ContentTypes.TryGetValue(Path.GetExtension(file).ToLowerInvariant(), out var type)
+                        ? type
+                        : "application/octet-stream";
+                    response.OutputStream.Write(bytes, 0, bytes.Length);
+                }
+                else
+                {
+                    response.StatusCode = 404;
+                }
+            }
+            finally
+            {
+                response.End();
             }
         }
 
