@@ -2,7 +2,6 @@
 // machine: the loopback address, the host name, the CWS port (CRESTRON_CWS_PORT) and the first
 // adapter's MAC address; zips are extracted with System.IO.Compression.
 using System;
-using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net.NetworkInformation;
@@ -73,25 +72,7 @@ namespace Crestron.SimplSharp
         {
             try
             {
-                Directory.CreateDirectory(destinationDirectory);
-                using (var archive = ZipFile.OpenRead(zipFile))
-                {
-                    foreach (var entry in archive.Entries)
-                    {
-                        var target = Path.GetFullPath(Path.Combine(destinationDirectory, entry.FullName));
-                        if (!target.StartsWith(Path.GetFullPath(destinationDirectory), StringComparison.Ordinal))
-                        {
-                            return ResultCode.ZR_FAILED;
-                        }
-                        if (entry.FullName.EndsWith("/"))
-                        {
-                            Directory.CreateDirectory(target);
-                            continue;
-                        }
-                        Directory.CreateDirectory(Path.GetDirectoryName(target));
-                        entry.ExtractToFile(target, true);
-                    }
-                }
+                ZipFile.ExtractToDirectory(zipFile, destinationDirectory);
                 return ResultCode.ZR_OK;
             }
             catch (Exception)

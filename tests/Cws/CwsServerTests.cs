@@ -2,10 +2,10 @@ using System;
 using System.Linq;
 using System.Net.Http;
 using Newtonsoft.Json.Linq;
+using Sellevan.Chome.Notifications.Licensing;
 using Sellevan.Crestron.Cws;
 using Sellevan.Cws.Auth;
 using Sellevan.Cws.Interfaces;
-using Tests.Licence;
 using Xunit;
 
 namespace Tests.Cws
@@ -17,7 +17,7 @@ namespace Tests.Cws
         {
             var path = "t" + Host.Run + Guid.NewGuid().ToString("N").Substring(0, 6);
             if (allowHttp) new SecuritySettings { AllowHttp = true }.Save(SecuritySettings.PathFor(CwsController.AuthFolder, path));
-            var controller = new CwsController(path, new NullLog());
+            var controller = new CwsController(path, new CrestronConsoleLog());
             Action<IHttpCwsRequest, IHttpCwsResponse> echo = (request, response) =>
             {
                 response.SetStatusCode(200);

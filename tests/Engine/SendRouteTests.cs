@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Newtonsoft.Json;
+using Sellevan.Chome.Notifications.Cws;
 using Sellevan.Notifications.Engine.Api;
 using Sellevan.Notifications.Engine.Delivery;
 using Sellevan.Notifications.Engine.Settings;
@@ -9,12 +9,6 @@ using Xunit;
 
 namespace Tests.Engine
 {
-    public sealed class TestCodec : IJsonCodec
-    {
-        public string Serialize(object value) { return JsonConvert.SerializeObject(value); }
-        public object Deserialize(string json, Type type) { return JsonConvert.DeserializeObject(json, type); }
-    }
-
     public class SendRouteTests
     {
         private const string Token = "abcdefghijklmnop1234";
@@ -33,17 +27,17 @@ namespace Tests.Engine
         private static SendDecision Get(string query, bool licensed = true)
         {
             var request = new ApiRequest { Method = "GET", Query = QueryString.Parse("/send?" + query) };
-            return SendRoute.Decide(request, Settings(), licensed, new TestCodec(), Now);
+            return SendRoute.Decide(request, Settings(), licensed, new NewtonsoftCodec(), Now);
         }
 
         [Fact]
         public void ChecksRunInOrder_MethodTokenLicenceSize()
         {
-            Assert.Equal(405, SendRoute.Decide(new ApiRequest { Method = "PUT" }, Settings(), true, new TestCodec(), Now).StatusCode);
+            Assert.Equal(405, SendRoute.Decide(new ApiRequest { Method = "PUT" }, Settings(), true, new NewtonsoftCodec(), Now).StatusCode);
             Assert.Equal(401, Get("token=wrong&subject=a", licensed: false).StatusCode);
             Assert.Equal(402, Get("token=" + Token + "&subject=a", licensed: false).StatusCode);
             var big = new ApiRequest { Method = "POST", Query = QueryString.Parse("?token=" + Token), BodyTooLarge = true };
-            Assert.Equal(400, SendRoute.Decide(big, Settings(), true, new TestCodec(), Now).StatusCode);
+            Assert.Equal(400, SendRoute.Decide(big, Settings(), true, new NewtonsoftCodec(), Now).StatusCode);
         }
 
         [Fact]
@@ -51,7 +45,7 @@ namespace Tests.Engine
         {
             Func<string, SendDecision> post = body => SendRoute.Decide(
                 new ApiRequest { Method = "POST", Query = QueryString.Parse("?token=" + Token), Body = body },
-                Settings(), true, new TestCodec(), Now);
+                Settings(), true, new NewtonsoftCodec(), Now);
             Assert.Equal(400, post("{not json").StatusCode);
             Assert.Equal(400, post("").StatusCode);
             var ok = post("{\"subject\":\"Hi\",\"body\":\"There\",\"level\":\"warning\"}");

@@ -5,12 +5,12 @@ using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
+using Sellevan.Chome.Notifications.Licensing;
 using Sellevan.Core.Data;
 using Sellevan.Core.Data.Sqlite.Mono;
 using Sellevan.Core.Utils;
 using Sellevan.Licencing.Common;
 using Sellevan.LicencingServer.Client;
-using Sellevan.Logging.Abstractions;
 using Xunit;
 
 namespace Tests.Licence
@@ -32,23 +32,6 @@ namespace Tests.Licence
         public void Dispose() { }
     }
 
-    internal sealed class NullLog : ILog
-    {
-        public LogEventLevel LogLevel { get; set; }
-        public ILog ForContext(string context) { return this; }
-        public ILog ForContext(string context, string value) { return this; }
-        public bool IsEnabledForLevel(LogEventLevel level) { return false; }
-        public object GetUnderlyingLogger() { return null; }
-        public void SetCondition(SinkConditionType condition, bool enabled) { }
-        public void Activity(string message) { }
-        public void Activity(string message, string context, params object[] args) { }
-        public void Event(LogEventLevel level, string message) { }
-        public void Event(LogEventLevel level, string message, params object[] args) { }
-        public void Exception(Exception exception, string message) { }
-        public void Exception(Exception exception, string message, params object[] args) { }
-        public void Dispose() { }
-    }
-
     public class LicenceClientTests
     {
         internal const string NoServer = "http://127.0.0.1:1/licence";
@@ -60,7 +43,7 @@ namespace Tests.Licence
 
         private static LicencingServerClient Client(string file, IHttpClient http, string key = "", string baseUri = "http://127.0.0.1:1/licence")
         {
-            return new LicencingServerClient(http, baseUri, new NullLog(),
+            return new LicencingServerClient(http, baseUri, new CrestronConsoleLog(),
                 new SqliteLicenceClientDbFactory(new SqliteInstanceCreator(file)), "home.local", "SKU-1", key);
         }
 

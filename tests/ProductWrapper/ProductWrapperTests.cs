@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Sellevan.Chome.Deploy;
+using Sellevan.Chome.Notifications.Licensing;
 using Sellevan.Core.Data.Sqlite.Mono;
 using Sellevan.Core.Utils;
 using Sellevan.Crestron.Cws;
@@ -26,12 +27,12 @@ namespace Tests.ProductWrapper
         {
             var path = "pw" + Host.Run + Guid.NewGuid().ToString("N").Substring(0, 6);
             new SecuritySettings { AllowHttp = true }.Save(SecuritySettings.PathFor(CwsController.AuthFolder, path));
-            var controller = new CwsController(path, new NullLog());
-            var client = new LicencingServerClient(new SellevanHttpClient(), LicenceClientTests.NoServer, new NullLog(),
+            var controller = new CwsController(path, new CrestronConsoleLog());
+            var client = new LicencingServerClient(new SellevanHttpClient(), LicenceClientTests.NoServer, new CrestronConsoleLog(),
                 new SqliteLicenceClientDbFactory(new SqliteInstanceCreator(LicenceClientTests.NewDbFile())), "home.local", "SKU-PW", "OLD-KEY");
             var components = new ProductWebComponents { DisplayLicence = true };
             components.ComponentList.Add(new Component { Id = "SELLEVAN.ProductWrapper", InstanceId = "1", Url = "http://127.0.0.1/x" });
-            var log = new NullLog();
+            var log = new CrestronConsoleLog();
             var root = Path.Combine(Host.Root, path);
             new ProductWrapperComponent(path, "1", client, controller, new SellevanHttpClient(), log, components,
                 Path.Combine(root, "html"), Path.Combine(root, "assets"), "1.2.3", true);
