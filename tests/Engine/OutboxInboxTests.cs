@@ -106,6 +106,13 @@ namespace Tests.Engine
             store.Add(Msg("newer"), Noon, 3);
             Assert.Equal(new[] { "newer", "new", "old" }, store.Messages.Select(m => m.Subject));
             Assert.Equal(old.Id, store.Messages.Last().Id);
+
+            store = new InboxStore();
+            store.Add(Msg("p1", isProtected: true), Noon, 2);
+            store.Add(Msg("p2", isProtected: true), Noon, 2);
+            var plain = store.Add(Msg("plain"), Noon, 2);
+            Assert.Equal(new[] { "plain", "p2" }, store.Messages.Select(m => m.Subject));
+            Assert.Same(plain, store.Find(plain.Id));
         }
 
         [Fact]

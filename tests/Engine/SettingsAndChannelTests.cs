@@ -38,11 +38,13 @@ namespace Tests.Engine
             stored.Endpoints[0].Headers.Add(new Header { Name = "Accept", Value = "text/plain" });
             var masked = SecretMasking.Mask(stored);
             Assert.Equal(SecretMasking.Placeholder, masked.Smtp.Password);
+            Assert.Equal(SecretMasking.Placeholder, masked.SendToken);
             Assert.Equal(SecretMasking.Placeholder, masked.Endpoints[0].Headers[0].Value);
             Assert.Equal("text/plain", masked.Endpoints[0].Headers[1].Value);
             Assert.Equal("pw", stored.Smtp.Password);
             SecretMasking.MergeSecrets(masked, stored);
             Assert.Equal("pw", masked.Smtp.Password);
+            Assert.Equal(stored.SendToken, masked.SendToken);
             Assert.Equal("tok", masked.Endpoints[0].Token);
             Assert.Equal("secret", masked.Endpoints[0].Headers[0].Value);
         }
@@ -77,6 +79,8 @@ namespace Tests.Engine
             var hook = Webhook.Build(new Endpoint { Url = "http://127.0.0.1/h?r={room}" }, message, context);
             Assert.Equal("Say \"hi\"", (string)JObject.Parse(hook.Body)["subject"]);
             Assert.Equal("http://127.0.0.1/h?r=Hall", hook.Url);
+            var plain = Webhook.Build(new Endpoint { Url = "http://127.0.0.1/h", ContentType = "text/plain" }, message, context);
+            Assert.Equal("Say \"hi\"", (string)JObject.Parse(plain.Body)["subject"]);
             var ntfy = Ntfy.Build(new Endpoint { Url = "http://127.0.0.1/t", Token = "t" }, message);
             Assert.Equal("Say \"hi\"", ntfy.Body);
             Assert.Null(ntfy.Header("Title"));

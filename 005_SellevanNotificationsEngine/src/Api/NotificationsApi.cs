@@ -176,8 +176,9 @@ namespace Sellevan.Notifications.Engine.Api
 
         private ApiAnswer Tile(ApiRequest request)
         {
-            // Tile is reached only by GET, PUT or POST, so anything but GET is a write.
-            if (request.Method.Equals("GET", StringComparison.OrdinalIgnoreCase))
+            // Tile is reached only by GET, PUT or POST, so anything but GET is a write; no method
+            // is a GET, as in Handle.
+            if ((request.Method ?? "GET").Equals("GET", StringComparison.OrdinalIgnoreCase))
                 return Success(_host.GetTileSettings());
 
             string problem;
@@ -189,7 +190,7 @@ namespace Sellevan.Notifications.Engine.Api
 
         private ApiAnswer Config(ApiRequest request)
         {
-            if (request.Method.Equals("GET", StringComparison.OrdinalIgnoreCase))
+            if ((request.Method ?? "GET").Equals("GET", StringComparison.OrdinalIgnoreCase))
                 return Success(_host.GetConfig());
 
             string problem;

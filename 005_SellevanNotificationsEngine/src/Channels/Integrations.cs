@@ -99,9 +99,11 @@ namespace Sellevan.Notifications.Engine.Channels
         {
             var method = string.IsNullOrWhiteSpace(endpoint.Method) ? "POST" : endpoint.Method.Trim().ToUpperInvariant();
             var contentType = string.IsNullOrWhiteSpace(endpoint.ContentType) ? "application/json" : endpoint.ContentType.Trim();
-            // Any content type containing "json" gets JSON escaping of the values, so quotes in
-            // the subject cannot break the template's string literals.
-            var asJson = contentType.IndexOf("json", StringComparison.OrdinalIgnoreCase) >= 0;
+            // Any content type containing "json", or the standard body (always sent as JSON), gets
+            // JSON escaping of the values, so quotes in the subject cannot break the template's
+            // string literals.
+            var asJson = contentType.IndexOf("json", StringComparison.OrdinalIgnoreCase) >= 0
+                || string.IsNullOrWhiteSpace(endpoint.Body);
 
             var request = new HttpRequestSpec
             {

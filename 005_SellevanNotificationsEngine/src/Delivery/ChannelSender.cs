@@ -289,10 +289,11 @@ namespace Sellevan.Notifications.Engine.Delivery {
             if (IsCertificateFailure(exception)) return CertificateNotTrusted;
 
             var inner2 = exception.GetBaseException();
-            // MailAddress throws FormatException for a malformed address, so that is reported as
-            // an address problem.
-            if (inner2 is FormatException) return "An email address is not valid: " + inner2.Message;
+            // UriFormatException is a FormatException, so it is told apart first. MailAddress
+            // throws FormatException for a malformed address, so that is reported as an address
+            // problem.
             if (inner2 is UriFormatException) return "The URL is not valid: " + inner2.Message;
+            if (inner2 is FormatException) return "An email address is not valid: " + inner2.Message;
             return inner2.Message;
         }
     }

@@ -232,8 +232,8 @@ namespace Sellevan.Notifications.Engine.Delivery
         {
             lock (_gate)
             {
-                // Attempt starts at 0 here because the initializer does not set it. This pass
-                // reports that raw value without changing it.
+                // Attempt starts at 1, OutboxJob's default, as the initializer does not set it.
+                // This pass reports that value without changing it.
                 result.Attempt = job.Attempt;
 
                 if (result.Ok)
@@ -248,8 +248,7 @@ namespace Sellevan.Notifications.Engine.Delivery
                 if (result.Retryable && job.Attempt < _options.MaxAttempts)
                 {
                     // With the default list, Attempt 1 waits 30 s, 2 waits 2 min, and 3 or more
-                    // wait 10 min. An Attempt of 0 would give index -1, and an empty Backoff array
-                    // would also give index -1.
+                    // wait 10 min. An empty Backoff array would give index -1.
                     var wait = _options.Backoff[Math.Min(job.Attempt - 1, _options.Backoff.Length - 1)];
                     job.Attempt += 1;
                     // Jobs taken but never passed to Complete are lost, since TakeDue has already

@@ -52,9 +52,9 @@ namespace Sellevan.Notifications.Engine.Inbox
             // Inserting at the front keeps the list newest first, which Trim depends on when it
             // picks victims from the end.
             State.Messages.Insert(0, inboxMessage);
-            // A limit below 1 is raised to 1, so the message just added is never removed by this
-            // trim.
-            Trim(Math.Max(1, size));
+            // A limit below 1 is raised to 1, and the message just added is passed as the one to
+            // keep, so it is never removed by this trim.
+            Trim(Math.Max(1, size), inboxMessage);
             return inboxMessage;
         }
 
@@ -218,8 +218,11 @@ namespace Sellevan.Notifications.Engine.Inbox
             return candidate;
         }
 
-        /// <summary>Remove the oldest messages beyond the limit, read and unprotected first.</summary>
-        public int Trim(int size)
+        /// <summary>
+        /// Remove the oldest messages beyond the limit, read and unprotected first, never
+        /// <paramref name="keep"/>.
+        /// </summary>
+        public int Trim(int size, InboxMessage keep = null)
         {
             size = Math.Max(1, size);
             int removed = 0;
@@ -229,9 +232,9 @@ namespace Sellevan.Notifications.Engine.Inbox
             {
                 removed += 1;
                 /* Read messages go first; failing that the oldest unprotected one. */
-                InboxMessage victim = State.Messages.LastOrDefault(m => !m.Protected && m.Read)
-                    ?? State.Messages.LastOrDefault(m => !m.Protected)
-                    ?? State.Messages.Last();
+                InboxMessage victim = State.Messages.LastOrDefault(m => m != keep && !m.Protected && m.Read)
+                    ?? State.Messages.LastOrDefault(m => m != keep && !m.Protected)
+                    ?? State.Messages.Last(m => m != keep);
                 State.Messages.Remove(victim);
             }
             return removed;

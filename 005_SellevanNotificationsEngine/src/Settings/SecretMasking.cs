@@ -30,6 +30,7 @@ namespace Sellevan.Notifications.Engine.Settings
         public static NotificationSettings Mask(NotificationSettings settings)
         {
             NotificationSettings copy = Copy(settings);
+            copy.SendToken = MaskValue(copy.SendToken);
             copy.Smtp.Password = MaskValue(copy.Smtp.Password);
             copy.SendGrid.ApiKey = MaskValue(copy.SendGrid.ApiKey);
             copy.Pushover.AppToken = MaskValue(copy.Pushover.AppToken);
@@ -70,6 +71,10 @@ namespace Sellevan.Notifications.Engine.Settings
                 return string.Equals(a, b, System.StringComparison.OrdinalIgnoreCase);
             }
 
+            if (SentPlaceholder(incoming.SendToken))
+            {
+                incoming.SendToken = stored.SendToken;
+            }
             if (SentPlaceholder(incoming.Smtp.Password))
             {
                 incoming.Smtp.Password = stored.Smtp.Password;
