@@ -197,8 +197,8 @@ namespace Sellevan.LicencingServer.Client
 
             _log.Event(LogEventLevel.Information, "Licence Key Updated and changed Checking new key ");
 
-            // Blocks on the server call. If deactivation fails or returns no model, an exception
-            // or a null reference stops the key change before the new key is stored.
+            // Blocks on the server call. If deactivation fails, the exception stops the key change
+            // before the new key is stored; a refusal or no model lets it go on.
             DeActivateLicence(ActiveLicenceKey, Sku, Domain).GetAwaiter().GetResult();
             _log.Event(LogEventLevel.Information, "Old Key " + LicenceKeyMask.Mask(ActiveLicenceKey) + " Deactivation Attempted ");
             ActiveLicenceKey = newKey;
@@ -658,7 +658,8 @@ namespace Sellevan.LicencingServer.Client
 
         /// <summary>
         /// Clears the key and hash in both the database row and the in-memory entity, stops
-        /// checking, and re-runs activation, which then fails with the empty key.
+        /// checking, and re-runs activation, which then fails with the empty key; while the
+        /// server cannot be reached the re-run throws, and the licence is cleared all the same.
         /// </summary>
         private void DisableLicence()
         {
@@ -680,7 +681,15 @@ namespace Sellevan.LicencingServer.Client
             ActiveLicenceKey = string.Empty;
             StopDailyCheck();
 
-            AsyncHelper.RunSync(CheckLicence);
+            try
+            {
+                AsyncHelper.RunSync(CheckLicence);
+            }
+            catch (Exception e)
+            {
+                _log.Exception(e, "Licence cleared; the licence server could not be reached to check it again.");
+                Iset = false;
+            }
         }
 
 
@@ -723,7 +732,7 @@ namespace Sellevan.LicencingServer.Client
         private async Task<bool> DeActivateLicence(string licenceKey, string productId, string domainId)
         {
             var licenceModel = await LicenceRequestAsync(LicensingActions.DEACTIVATE, licenceKey, productId, domainId);
-            return licenceModel.IsSuccess;
+            return licenceModel != null && licenceModel.IsSuccess;
         }
 
         

@@ -80,6 +80,24 @@ namespace Tests.Licence
             Assert.Equal(1, offline.FailedDays);
             Assert.False(offline.Iset);
             Assert.Equal(0, offline.RemainingDays);
+
+            // Past the grace period the licence is cleared, though the server still cannot be reached.
+            for (var day = 1; day < 7; day++)
+            {
+                failed.Reset();
+                offline.CheckNowTest();
+                Assert.True(failed.Wait(TimeSpan.FromSeconds(20)));
+            }
+            var cleared = new ManualResetEventSlim();
+            offline.LicensingChanged += (s, e) => cleared.Set();
+            offline.CheckNowTest();
+            Assert.True(cleared.Wait(TimeSpan.FromSeconds(20)));
+            Assert.False(offline.Iset);
+            Assert.Equal(string.Empty, offline.ActiveLicenceKey);
+            using (var db = Db(file))
+            {
+                Assert.Equal(string.Empty, db.Query(new QueryOptions()).Single().LicenceKey);
+            }
         }
 
         [Fact]
