@@ -49,7 +49,9 @@ namespace Tests.Driver
             var controller = Driver();
             Assert.Empty(InboxPanel.DuplicateIds(controller.GetUiDefinition()));
             var raised = new List<string>();
+            var unsubscribeOlder = controller.Subscribe("CloseDoor", e => { });
             controller.Subscribe("CloseDoor", e => raised.Add(e.Id));
+            unsubscribeOlder();
 
             Assert.Equal(DriverEntityCommandResult.Completed, Run(controller, "open1"));
             Assert.Equal("Gate open", controller.GetProperty("openSubject").ToString());

@@ -135,7 +135,7 @@ namespace Sellevan.Chome.Notifications
         {
             private const string Prefix = "[Notifications] ";
 
-            public LogEventLevel LogLevel { get; set; }
+            public LogEventLevel LogLevel { get; set; } = LogEventLevel.Debug;
 
             public ILog ForContext(string context)
             {
@@ -149,8 +149,8 @@ namespace Sellevan.Chome.Notifications
 
             public bool IsEnabledForLevel(LogEventLevel level)
             {
-                // Debug and above are printed; levels below Debug are dropped.
-                return level >= LogEventLevel.Debug;
+                // The level set and above are printed, Debug and above until one is set.
+                return level >= LogLevel;
             }
 
             public object GetUnderlyingLogger()

@@ -33,10 +33,10 @@ namespace Sellevan.Chome.Notifications
 
             public override Action Subscribe(object instance, Action<DriverEntityEvent> eventHandler, EntityTypeLookup typeLookup)
             {
-                // Only the newest handler is kept, and its unsubscribe clears whatever handler is
-                // current at that moment, even one set later.
+                // Only the newest handler is kept; an unsubscribe clears it only while it is still
+                // the current one, so an older subscriber's unsubscribe leaves a newer one alone.
                 _sink = eventHandler;
-                return () => _sink = null;
+                return () => System.Threading.Interlocked.CompareExchange(ref _sink, null, eventHandler);
             }
 
             /// <summary>Sends the event to whoever is subscribed to it, and reports back whether anyone was.</summary>

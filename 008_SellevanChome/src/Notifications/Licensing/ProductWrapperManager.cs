@@ -217,7 +217,11 @@ namespace Sellevan.Chome.Notifications.Licensing
                 {
                     RelinkApps(onDeployed);
                 };
-                _cwsController.SecuritySettingsChanged += _settingsChanged;
+                // Subscribed under the relink lock, and not once Dispose has run.
+                lock (_relinkLock)
+                {
+                    if (!_disposed) { _cwsController.SecuritySettingsChanged += _settingsChanged; }
+                }
                 if (onDeployed != null) { onDeployed(ProductAppUrl); }
 
                 State = "deployed";
