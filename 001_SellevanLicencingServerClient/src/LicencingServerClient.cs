@@ -111,6 +111,9 @@ namespace Sellevan.LicencingServer.Client
         public Licence LicenceEntity { get; private set; }
 
         public int FailedDays { get; private set; }
+
+        /// <summary>Whether the server refused to deactivate the old key in the last key change.</summary>
+        public bool DeactivationRefused { get; private set; }
         /// <summary>
         /// Without a licence this is 0. With no expiry known it is the days left in the grace
         /// period, for example 7 - 3 failed days = 4, and never below 0. Otherwise it is the whole
@@ -188,6 +191,7 @@ namespace Sellevan.LicencingServer.Client
         /// </summary>
         public LicenceViewModel UpdateLicenceKey(string newKey)
         {
+            DeactivationRefused = false;
             if (ActiveLicenceKey == newKey)
             {
                 _log.Event(LogEventLevel.Information, "Licence Key Updated Key not Changed");
@@ -199,7 +203,7 @@ namespace Sellevan.LicencingServer.Client
 
             // Blocks on the server call. If deactivation fails, the exception stops the key change
             // before the new key is stored; a refusal or no model lets it go on.
-            DeActivateLicence(ActiveLicenceKey, Sku, Domain).GetAwaiter().GetResult();
+            DeactivationRefused = !DeActivateLicence(ActiveLicenceKey, Sku, Domain).GetAwaiter().GetResult();
             _log.Event(LogEventLevel.Information, "Old Key " + LicenceKeyMask.Mask(ActiveLicenceKey) + " Deactivation Attempted ");
             ActiveLicenceKey = newKey;
             _log.Event(LogEventLevel.Information, "Set ActiveKey to " + LicenceKeyMask.Mask(ActiveLicenceKey) + " ");

@@ -15,13 +15,15 @@ using Xunit;
 
 namespace Tests.Licence
 {
-    /// <summary>A licence server that answers every request with a refusal.</summary>
+    /// <summary>A licence server that answers every request with a refusal, or none while offline.</summary>
     internal sealed class RefusingServer : IHttpClient
     {
         public int Calls;
+        public bool Offline;
 
         public Task<HttpResponseMessage> SendAsync(HttpRequestMessage request)
         {
+            if (Offline) throw new HttpRequestException("offline");
             Interlocked.Increment(ref Calls);
             return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)
             {

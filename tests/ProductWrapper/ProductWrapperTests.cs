@@ -28,7 +28,8 @@ namespace Tests.ProductWrapper
             var path = "pw" + Host.Run + Guid.NewGuid().ToString("N").Substring(0, 6);
             new SecuritySettings { AllowHttp = true }.Save(SecuritySettings.PathFor(CwsController.AuthFolder, path));
             var controller = new CwsController(path, new CrestronConsoleLog());
-            var client = new LicencingServerClient(new SellevanHttpClient(), LicenceClientTests.NoServer, new CrestronConsoleLog(),
+            var server = new RefusingServer { Offline = true };
+            var client = new LicencingServerClient(server, LicenceClientTests.NoServer, new CrestronConsoleLog(),
                 new SqliteLicenceClientDbFactory(new SqliteInstanceCreator(LicenceClientTests.NewDbFile())), "home.local", "SKU-PW", "OLD-KEY");
             var components = new ProductWebComponents { DisplayLicence = true };
             components.ComponentList.Add(new Component { Id = "SELLEVAN.ProductWrapper", InstanceId = "1", Url = "http://127.0.0.1/x" });
@@ -56,6 +57,10 @@ namespace Tests.ProductWrapper
             Assert.Equal("error", (string)JObject.Parse(key.Text())["status"]);
             Assert.Equal("OLD-KEY", client.ActiveLicenceKey);
             Assert.Equal("fail", (string)call("POST", "licence/deactivate", "")["status"]);
+            server.Offline = false;
+            var refused = call("POST", "licence/deactivate", "");
+            Assert.Equal("fail", (string)refused["status"]);
+            Assert.Contains("refused the deactivation", (string)refused["data"]);
             Assert.Equal(405, (int)Host.Send("GET", Host.Url(path, "SELLEVAN.ProductWrapper/1/lcdlog/start"), null, session).StatusCode);
 
             call("POST", "lcdlog/start", "");

@@ -253,6 +253,9 @@ namespace Sellevan.LicenceMicroService
 
             if (request.HttpMethod == "POST")
             {
+                // Read before logging is switched on, so a period that is not a number changes
+                // nothing.
+                var period = Convert.ToDouble(hours);
                 // Logging is switched on first and the timer armed after, so the period counts
                 // from this request.
                 StartLogging();
@@ -260,7 +263,7 @@ namespace Sellevan.LicenceMicroService
                 var message = "Started Log Timer will Stop logging in " + hours + " hours";
 
                 _log.Event(LogEventLevel.Verbose, message);
-                _logTimer.StartTimer(Convert.ToDouble(hours));
+                _logTimer.StartTimer(period);
 
                 response.SetStatusCode(200);
                 response.SetContentType("application/json");
@@ -362,8 +365,12 @@ namespace Sellevan.LicenceMicroService
                     var responseItems = Client.UpdateLicenceKey(string.Empty);
 
                     // ConvertResponse dereferences the reply, so a null reply lands in the 500
-                    // branch below.
+                    // branch below, as does the server refusing the deactivation.
                     ConvertResponse(responseItems);
+                    if (Client.DeactivationRefused)
+                    {
+                        throw new InvalidOperationException("The licence server refused the deactivation. The licence key was cleared here.");
+                    }
 
                     Response.SetStatusCode(200);
                     Response.SetContentType("application/json");
