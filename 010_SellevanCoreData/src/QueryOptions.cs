@@ -26,7 +26,7 @@ namespace Sellevan.Core.Data
             if (!Filters.Any())
             {
                 //No filters
-                if (string.IsNullOrEmpty(CustomWhere))
+                if (string.IsNullOrWhiteSpace(CustomWhere))
                 {
                     return "1 = 1";
                 }
@@ -91,9 +91,9 @@ namespace Sellevan.Core.Data
                 if (sort != null)
                 {
                     clause.Append($"{string.Format("{0} {1}", sort.BuildPropertyString(), sort.IsAscending ? "ASC" : "DESC")}");
-                    // The separator is decided by index, not by whether a later sort is non-null.
-                    // A null at the end leaves a trailing ", ".
-                    if (i < Sorts.Count - 1)
+                    // A separator follows only when a later sort is non-null, so a null at the end
+                    // leaves no trailing ", ".
+                    if (Sorts.Skip(i + 1).Any(s => s != null))
                     {
                         clause.Append(", ");
                     }

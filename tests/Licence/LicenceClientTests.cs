@@ -117,6 +117,7 @@ namespace Tests.Licence
                 Assert.Equal("DB", skus(new QueryOptions { Filters = { new FilterField { FieldName = "Sku", Value = new object[] { "B", "D", "Z" } } }, Sorts = { desc } }));
                 Assert.Equal("C", skus(new QueryOptions { Filters = { new FilterField { FieldName = "Domain", Value = "home" } }, CustomWhere = "LicenceKey = 'kC'" }));
                 Assert.Equal("CB", skus(new QueryOptions { Sorts = { desc }, Skip = 1, Take = 2 }));
+                Assert.Equal("DCBA", skus(new QueryOptions { Sorts = { desc, null } }));
                 var b = db.Query(new QueryOptions { CustomWhere = "Sku = 'B'" }).Single();
                 b.Hash = "h";
                 db.UpdateAsync(b).Wait();
