@@ -93,7 +93,7 @@ public class VersionViewModel
     /// Data object for the new update version -- Used in an update
     /// response from the server.
     /// </summary>
-    public VersionMessageViewModel? UpdateData { get; set; } = null!;
+    public VersionMessageViewModel? UpdateData { get; set; }
 
     /// <summary>
     /// Normalized view of <see cref="Message"/> when the API returned a
