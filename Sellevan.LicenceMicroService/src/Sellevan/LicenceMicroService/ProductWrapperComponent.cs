@@ -355,7 +355,7 @@ namespace Sellevan.LicenceMicroService
         }
 
 
-        private void DeactivateHandler(IHttpCwsRequest request, IHttpCwsResponse Response)
+        private void DeactivateHandler(IHttpCwsRequest request, IHttpCwsResponse response)
         {
             if (request.HttpMethod == "POST")
             {
@@ -372,9 +372,9 @@ namespace Sellevan.LicenceMicroService
                         throw new InvalidOperationException("The licence server refused the deactivation. The licence key was cleared here.");
                     }
 
-                    Response.SetStatusCode(200);
-                    Response.SetContentType("application/json");
-                    Response.SetContent(JsonConvert.SerializeObject(new JsendResponse
+                    response.SetStatusCode(200);
+                    response.SetContentType("application/json");
+                    response.SetContent(JsonConvert.SerializeObject(new JsendResponse
                                                                     {
                                                                         Status = ApiStatus.success,
                                                                         Data = "Deactivation Successful Licence key Cleared"
@@ -383,9 +383,9 @@ namespace Sellevan.LicenceMicroService
                 }
                 catch (Exception e)
                 {
-                    Response.SetStatusCode(500);
-                    Response.SetContentType("application/json");
-                    Response.SetContent(JsonConvert.SerializeObject(new JsendResponse
+                    response.SetStatusCode(500);
+                    response.SetContentType("application/json");
+                    response.SetContent(JsonConvert.SerializeObject(new JsendResponse
                                                                     {
                                                                         Status = ApiStatus.fail,
                                                                         Data = e.Message
@@ -395,20 +395,20 @@ namespace Sellevan.LicenceMicroService
             }
             else
             {
-                Response.UnsupportedMethodError(request.HttpMethod);
+                response.UnsupportedMethodError(request.HttpMethod);
             }
         }
 
-        private void KeyHandler(IHttpCwsRequest Request, IHttpCwsResponse Response)
+        private void KeyHandler(IHttpCwsRequest request, IHttpCwsResponse response)
         {
             try
             {
                 // If the body deserializes to null, a null key is passed on to UpdateLicenceKey.
-                var licenceKeyJson = JsonConvert.DeserializeObject<LicenceKeyJson>(Request.GetContents());
+                var licenceKeyJson = JsonConvert.DeserializeObject<LicenceKeyJson>(request.GetContents());
 
                 var result = Client.UpdateLicenceKey(licenceKeyJson?.LicenceKey);
 
-                Response.SetContent(JsonConvert.SerializeObject(new JsendResponse
+                response.SetContent(JsonConvert.SerializeObject(new JsendResponse
                                                                 {
                                                                     Status = ApiStatus.success, Data = ConvertResponse(result)
                                                                 }, Formatting.Indented)
@@ -417,11 +417,11 @@ namespace Sellevan.LicenceMicroService
 
             catch (JsonSerializationException jse)
             {
-                Response.Error(jse);
+                response.Error(jse);
             }
             catch (Exception e)
             {
-                Response.Error(e);
+                response.Error(e);
             }
         }
 
@@ -442,7 +442,7 @@ namespace Sellevan.LicenceMicroService
             };
         }
 
-        private void SummaryHandler(IHttpCwsRequest arg1, IHttpCwsResponse response)
+        private void SummaryHandler(IHttpCwsRequest request, IHttpCwsResponse response)
         {
             // Memory read only — see VersionInfoCache for the timeout/retry/cache policy.
             var result = _versionInfo.Get();
