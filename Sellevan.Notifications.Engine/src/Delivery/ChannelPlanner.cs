@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Sellevan.Notifications.Engine.Messages;
 using Sellevan.Notifications.Engine.Settings;
 
@@ -69,9 +70,8 @@ namespace Sellevan.Notifications.Engine.Delivery {
 
             // Expansion happens once, here, rather than at each channel. With
             // no context the text is taken as it stands.
-            Func<string, string> expand = delegate(string text) {
-                return context == null ? text : TemplateExpander.Expand(text, context);
-            };
+            Func<string, string> expand = text =>
+                context == null ? text : TemplateExpander.Expand(text, context);
 
             return new Message {
                 Subject = expand(template.Subject),
@@ -83,9 +83,8 @@ namespace Sellevan.Notifications.Engine.Delivery {
                 KeepFor = template.KeepFor,
                 Protected = template.Protected,
                 Tag = expand(template.Tag),
-                Actions = new List<MessageAction>(System.Linq.Enumerable.Select(template.Actions ?? new List<TemplateAction>(), delegate(TemplateAction a) {
-                    return new MessageAction { Label = a.Label, Confirm = a.Confirm, Event = a.Event };
-                })),
+                Actions = new List<MessageAction>((template.Actions ?? new List<TemplateAction>()).Select(a =>
+                    new MessageAction { Label = a.Label, Confirm = a.Confirm, Event = a.Event })),
                 PushoverPriority = template.PushoverPriority,
                 PushoverSound = template.PushoverSound
             };
@@ -97,11 +96,10 @@ namespace Sellevan.Notifications.Engine.Delivery {
             var wanted = nameOrId.Trim();
             // A name match is preferred over an id match, so a template whose name equals
             // another's id is found first.
-            return System.Linq.Enumerable.FirstOrDefault(settings.Templates, delegate(Template t) {
-                return string.Equals((t.Name ?? "").Trim(), wanted, StringComparison.OrdinalIgnoreCase);
-            }) ?? System.Linq.Enumerable.FirstOrDefault(settings.Templates, delegate(Template t) {
-                return string.Equals(t.Id, wanted, StringComparison.OrdinalIgnoreCase);
-            });
+            return settings.Templates.FirstOrDefault(t =>
+                string.Equals((t.Name ?? "").Trim(), wanted, StringComparison.OrdinalIgnoreCase))
+                ?? settings.Templates.FirstOrDefault(t =>
+                string.Equals(t.Id, wanted, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>
@@ -114,8 +112,8 @@ namespace Sellevan.Notifications.Engine.Delivery {
             if (!settings.Enabled) return Stopped(plan, "Notifications are turned off.");
             if (!template.Enabled) return Stopped(plan, "The template '" + template.Name + "' is turned off.");
 
-            var recipients = Lookup(settings.Recipients, template.RecipientIds, delegate(Recipient r) { return r.Id; }, "recipient", plan);
-            var endpoints = Lookup(settings.Endpoints, template.EndpointIds, delegate(Endpoint e) { return e.Id; }, "destination", plan);
+            var recipients = Lookup(settings.Recipients, template.RecipientIds, r => r.Id, "recipient", plan);
+            var endpoints = Lookup(settings.Endpoints, template.EndpointIds, e => e.Id, "destination", plan);
 
             // An inbox-only template is expected to have nobody to send to, so no note is added
             // for it.
@@ -146,8 +144,8 @@ namespace Sellevan.Notifications.Engine.Delivery {
 
                 foreach (var id in message.Channels) {
                     // A recipient with the id is taken before an endpoint with the same id.
-                    var recipient = System.Linq.Enumerable.FirstOrDefault(settings.Recipients, delegate(Recipient r) { return SameId(r.Id, id); });
-                    var endpoint = System.Linq.Enumerable.FirstOrDefault(settings.Endpoints, delegate(Endpoint e) { return SameId(e.Id, id); });
+                    var recipient = settings.Recipients.FirstOrDefault(r => SameId(r.Id, id));
+                    var endpoint = settings.Endpoints.FirstOrDefault(e => SameId(e.Id, id));
                     // A recipient found with this id wins; the endpoint lookup still runs but is
                     // used only when no recipient matched.
                     if (recipient != null) recipients.Add(recipient);
@@ -155,12 +153,10 @@ namespace Sellevan.Notifications.Engine.Delivery {
                     else plan.Notes.Add("There is no recipient or destination called '" + id + "'.");
                 }
             } else {
-                recipients = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(settings.Recipients, delegate(Recipient r) {
-                    return Reaches(message.Level, r.MinLevel);
-                }));
-                endpoints = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(settings.Endpoints, delegate(Endpoint e) {
-                    return Reaches(message.Level, e.MinLevel);
-                }));
+                recipients = settings.Recipients.Where(r =>
+                    Reaches(message.Level, r.MinLevel)).ToList();
+                endpoints = settings.Endpoints.Where(e =>
+                    Reaches(message.Level, e.MinLevel)).ToList();
 
                 // Distinguishes an empty list from one where every entry's minimum is above this
                 // message's level, e.g. all on "warning" and the message "info".
@@ -177,8 +173,8 @@ namespace Sellevan.Notifications.Engine.Delivery {
         /// <summary>Deliveries to an explicit set of recipients - the Test buttons.</summary>
         public static DeliveryPlan ForTest(NotificationSettings settings, Message message, IEnumerable<Recipient> recipients, IEnumerable<Endpoint> endpoints = null) {
             var plan = new DeliveryPlan { Message = message };
-            var who = System.Linq.Enumerable.ToList(recipients);
-            var where = System.Linq.Enumerable.ToList(endpoints ?? System.Linq.Enumerable.Empty<Endpoint>());
+            var who = recipients.ToList();
+            var where = (endpoints ?? Enumerable.Empty<Endpoint>()).ToList();
             if (who.Count + where.Count == 0) plan.Notes.Add("There are no recipients to test with.");
             AddDeliveries(settings, who, where, plan, true);
             return plan;
@@ -204,7 +200,7 @@ namespace Sellevan.Notifications.Engine.Delivery {
         private static List<T> Lookup<T>(List<T> all, List<string> ids, Func<T, string> idOf, string what, DeliveryPlan plan) {
             var found = new List<T>();
             foreach (var id in ids ?? new List<string>()) {
-                var match = System.Linq.Enumerable.FirstOrDefault(all, delegate(T x) { return SameId(idOf(x), id); });
+                var match = all.FirstOrDefault(x => SameId(idOf(x), id));
                 if (match == null) plan.Notes.Add("The template lists a " + what + " that no longer exists (" + id + ").");
                 else found.Add(match);
             }

@@ -34,11 +34,11 @@ namespace Sellevan.Notifications.Engine.Delivery {
         /// <summary>Why nothing went to anyone, when it did not.</summary>
         public List<string> Notes { get; set; } = new List<string>();
 
-        public int Sent { get { return Results.Count(delegate(DeliveryResult r) { return r.Ok; }); } }
+        public int Sent { get { return Results.Count(r => r.Ok); } }
         /// <summary>
         /// Every result that is not Ok counts as failed, including ones still marked retryable.
         /// </summary>
-        public int Failed { get { return Results.Count(delegate(DeliveryResult r) { return !r.Ok; }); } }
+        public int Failed { get { return Results.Count(r => !r.Ok); } }
 
         public string Summary {
             get {
