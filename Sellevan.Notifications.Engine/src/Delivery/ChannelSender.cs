@@ -106,7 +106,7 @@ namespace Sellevan.Notifications.Engine.Delivery {
         private async Task SendEmail(NotificationSettings settings, Recipient recipient, Message message, DeliveryResult result) {
             var content = EmailContent.Build(message, recipient.Name);
 
-            if (settings.EmailProvider == "sendgrid") {
+            if (settings.EmailProvider == NotificationSettings.EmailBySendGrid) {
                 var request = SendGrid.Build(settings.SendGrid, recipient.Email, recipient.Name, content);
                 var outcome = await Execute(request).ConfigureAwait(false);
                 bool ok; string detail; bool retryable;
@@ -139,7 +139,7 @@ namespace Sellevan.Notifications.Engine.Delivery {
 
             using (var timeout = new System.Threading.CancellationTokenSource(HttpTimeout))
             using (var content = new FormUrlEncodedContent(form))
-            using (var response = await _http.PostAsync("https://api.pushover.net/1/messages.json", content, timeout.Token).ConfigureAwait(false)) {
+            using (var response = await _http.PostAsync(Pushover.MessagesUrl, content, timeout.Token).ConfigureAwait(false)) {
                 var body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 IEnumerable<string> remaining;
                 var limit = response.Headers.TryGetValues("X-Limit-App-Remaining", out remaining)
@@ -288,13 +288,13 @@ namespace Sellevan.Notifications.Engine.Delivery {
 
             if (IsCertificateFailure(exception)) return CertificateNotTrusted;
 
-            var inner2 = exception.GetBaseException();
+            var baseException = exception.GetBaseException();
             // UriFormatException is a FormatException, so it is told apart first. MailAddress
             // throws FormatException for a malformed address, so that is reported as an address
             // problem.
-            if (inner2 is UriFormatException) return "The URL is not valid: " + inner2.Message;
-            if (inner2 is FormatException) return "An email address is not valid: " + inner2.Message;
-            return inner2.Message;
+            if (baseException is UriFormatException) return "The URL is not valid: " + baseException.Message;
+            if (baseException is FormatException) return "An email address is not valid: " + baseException.Message;
+            return baseException.Message;
         }
     }
 }

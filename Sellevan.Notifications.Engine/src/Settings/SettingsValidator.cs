@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Sellevan.Notifications.Engine.Channels;
 using Sellevan.Notifications.Engine.Messages;
 
 namespace Sellevan.Notifications.Engine.Settings
@@ -67,11 +68,11 @@ namespace Sellevan.Notifications.Engine.Settings
             // Any value other than "sendgrid", including a bad one, falls through to the SMTP
             // checks below, so a mistyped provider still has its SMTP box judged as well as being
             // reported.
-            if (settings.EmailProvider != "smtp" && settings.EmailProvider != "sendgrid")
+            if (settings.EmailProvider != NotificationSettings.EmailBySmtp && settings.EmailProvider != NotificationSettings.EmailBySendGrid)
             {
                 problems.Add("Email: the provider must be 'smtp' or 'sendgrid'.");
             }
-            if (settings.EmailProvider == "sendgrid")
+            if (settings.EmailProvider == NotificationSettings.EmailBySendGrid)
             {
                 ValidateSendGrid(settings.SendGrid, problems);
             }
@@ -97,9 +98,9 @@ namespace Sellevan.Notifications.Engine.Settings
             var recipients = settings.Recipients;
             // Going over the limit is reported, but every recipient is still checked so the other
             // problems show in the same pass.
-            if (recipients.Count > 20)
+            if (recipients.Count > NotificationSettings.MaxRecipients)
             {
-                problems.Add("There can be at most " + 20 + " recipients.");
+                problems.Add("There can be at most " + NotificationSettings.MaxRecipients + " recipients.");
             }
             // Case-insensitive, so "Front-Desk" and "front-desk" count as the same id.
             var idsSeen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -142,9 +143,9 @@ namespace Sellevan.Notifications.Engine.Settings
             }
 
             var endpoints = settings.Endpoints;
-            if (endpoints.Count > 10)
+            if (endpoints.Count > NotificationSettings.MaxEndpoints)
             {
-                problems.Add("There can be at most " + 10 + " webhook and ntfy destinations.");
+                problems.Add("There can be at most " + NotificationSettings.MaxEndpoints + " webhook and ntfy destinations.");
             }
             // Recipient and destination ids share one id space.
             var endpointIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -213,9 +214,9 @@ namespace Sellevan.Notifications.Engine.Settings
             }
 
             var templates = settings.Templates;
-            if (templates.Count > 50)
+            if (templates.Count > NotificationSettings.MaxTemplates)
             {
-                problems.Add("There can be at most " + 50 + " templates.");
+                problems.Add("There can be at most " + NotificationSettings.MaxTemplates + " templates.");
             }
             // Unlike recipients and destinations, template ids have an id space of their own.
             var templateIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -354,9 +355,9 @@ namespace Sellevan.Notifications.Engine.Settings
         private static void ValidateInbox(InboxSettings inbox, List<string> problems)
         {
             // Both 1 and 100 are allowed; zero is refused.
-            if (inbox.Size < 1 || inbox.Size > 100)
+            if (inbox.Size < 1 || inbox.Size > InboxSettings.MaxSize)
             {
-                problems.Add("Inbox: it can keep between 1 and " + 100 + " messages.");
+                problems.Add("Inbox: it can keep between 1 and " + InboxSettings.MaxSize + " messages.");
             }
             // A null or empty clear code is allowed, as is the masked placeholder.
             if (!string.IsNullOrEmpty(inbox.ClearCode) && !IsSecretPlaceholder(inbox.ClearCode)
@@ -417,15 +418,15 @@ namespace Sellevan.Notifications.Engine.Settings
             }
             // Retry must be at least 30 seconds; expiry must lie between the retry time and 10800
             // seconds. For example, a retry of 60 allows an expiry of 60 to 10800.
-            if (pushover.EmergencyRetrySeconds < 30)
+            if (pushover.EmergencyRetrySeconds < Pushover.MinRetrySeconds)
             {
-                problems.Add("Pushover: critical messages can repeat at most every " + 30 + " seconds.");
+                problems.Add("Pushover: critical messages can repeat at most every " + Pushover.MinRetrySeconds + " seconds.");
             }
             if (pushover.EmergencyExpireSeconds < pushover.EmergencyRetrySeconds ||
-                pushover.EmergencyExpireSeconds > 10800)
+                pushover.EmergencyExpireSeconds > Pushover.MaxExpireSeconds)
             {
                 problems.Add("Pushover: critical messages stop repeating after between the retry time and "
-                    + 10800 + " seconds (3 hours).");
+                    + Pushover.MaxExpireSeconds + " seconds (3 hours).");
             }
         }
 
