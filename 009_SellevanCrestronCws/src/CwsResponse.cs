@@ -46,14 +46,14 @@ namespace Sellevan.Crestron.Cws
             Jsend(400, ApiStatus.fail, "The " + requestHttpMethod + " body is not valid JSON.");
         }
 
-        public void AddHeader(string contentDisposition, string attachmentFilenameDebugFileTxt)
+        public void AddHeader(string name, string value)
         {
-            _context.Response.Headers.Add(contentDisposition, attachmentFilenameDebugFileTxt);
+            _context.Response.Headers.Add(name, value);
         }
 
-        public void StreamWrite(byte[] fileBytes, int i, int fileBytesLength)
+        public void StreamWrite(byte[] buffer, int offset, int count)
         {
-            _context.Response.OutputStream.Write(fileBytes, i, fileBytesLength);
+            _context.Response.OutputStream.Write(buffer, offset, count);
         }
 
         public void Redirect(string location)

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Sellevan.Cws.Auth;
 
 namespace Sellevan.Cws.Auth
 {

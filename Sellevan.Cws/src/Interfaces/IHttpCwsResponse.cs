@@ -22,10 +22,10 @@ namespace Sellevan.Cws.Interfaces
         void JsonError(string requestHttpMethod);
 
         /// <summary>Add a response header.</summary>
-        void AddHeader(string contentDisposition, string attachmentFilenameDebugFileTxt);
+        void AddHeader(string name, string value);
 
         /// <summary>Write body bytes to the response stream.</summary>
-        void StreamWrite(byte[] fileBytes, int i, int fileBytesLength);
+        void StreamWrite(byte[] buffer, int offset, int count);
 
         /// <summary>Redirect the caller to the given location.</summary>
         void Redirect(string location);
