@@ -1,8 +1,5 @@
-using System.IO;
-using System.Security.AccessControl;
 using Sellevan.FileSystem.Abstractions;
 using Sellevan.FileSystem.Core;
-using FileMode = System.IO.FileMode;
 
 namespace Sellevan.FileSystem.Crestron.Core
 {
