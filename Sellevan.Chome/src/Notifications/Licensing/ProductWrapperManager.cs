@@ -179,8 +179,7 @@ namespace Sellevan.Chome.Notifications.Licensing
                     SummaryInfo = null,
                     Url = ProductAppUrl,
                 };
-                var productWrapperEntry = _wrapperComponent;
-                listOfComponents.ComponentList.Add(productWrapperEntry);
+                listOfComponents.ComponentList.Add(_wrapperComponent);
 
                 // SELLEVAN.Notifications — this driver's configuration app.
                 SetupAppUrl = BuildSetupAppUrl();
@@ -193,8 +192,7 @@ namespace Sellevan.Chome.Notifications.Licensing
                     SummaryInfo = null,
                     Url = SetupAppUrl,
                 };
-                var setupAppEntry = _setupComponent;
-                listOfComponents.ComponentList.Add(setupAppEntry);
+                listOfComponents.ComponentList.Add(_setupComponent);
 
                 State = "constructing ProductWrapperComponent";
 
@@ -211,7 +209,7 @@ namespace Sellevan.Chome.Notifications.Licensing
                     fileVersion,
                     true);
 
-                RegisterComponentJson(productWrapperEntry);
+                RegisterComponentJson(_wrapperComponent);
                 // Re-link the apps when the CWS security settings change.
                 _settingsChanged = settings =>
                 {
@@ -279,7 +277,7 @@ namespace Sellevan.Chome.Notifications.Licensing
         /// Writes the component as a numbered JSON file into the SELLEVAN.Products listing folder,
         /// reusing the same file on later calls. Skipped when the folder is absent.
         /// </summary>
-        private void RegisterComponentJson(Component pComponent)
+        private void RegisterComponentJson(Component component)
         {
             try
             {
@@ -294,22 +292,22 @@ namespace Sellevan.Chome.Notifications.Licensing
 
                 // Reuse the same file on re-register (settings change) so the picker reflects the
                 // latest URL in place instead of accumulating one file per relink.
-                var settingsChangedPath = _componentJsonPath;
-                if (settingsChangedPath == null)
+                var componentJsonPath = _componentJsonPath;
+                if (componentJsonPath == null)
                 {
                     var nextNumber = GetNextComponentNumber(outputDir);
                     if (nextNumber == 0)
                     {
                         return; // folder unreadable
                     }
-                    settingsChangedPath = CrestronIO.Path.Combine(outputDir, nextNumber + ".json");
+                    componentJsonPath = CrestronIO.Path.Combine(outputDir, nextNumber + ".json");
                 }
 
                 System.IO.File.WriteAllText(
-                    settingsChangedPath,
-                    JsonConvert.SerializeObject(pComponent, Formatting.Indented));
-                _componentJsonPath = settingsChangedPath;
-                CrestronConsole.PrintLine("[Notifications] Component JSON written: " + settingsChangedPath);
+                    componentJsonPath,
+                    JsonConvert.SerializeObject(component, Formatting.Indented));
+                _componentJsonPath = componentJsonPath;
+                CrestronConsole.PrintLine("[Notifications] Component JSON written: " + componentJsonPath);
             }
             catch (Exception ex)
             {

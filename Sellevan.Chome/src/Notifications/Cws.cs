@@ -25,10 +25,8 @@ namespace Sellevan.Chome.Notifications
             public CwsAdapter(CwsController controller, NotificationsApi api)
             {
                 _api = api;
-                foreach (var routeName in api.Routes)
+                foreach (var name in api.Routes)
                 {
-                    // Copied per iteration so each handler closure keeps its own route name.
-                    var name = routeName;
                     // Routes that check their own token are registered for token access; the rest
                     // need a signed-in session.
                     var access = NotificationsApi.ChecksOwnToken(name) ? RouteAccess.Token : RouteAccess.Session;

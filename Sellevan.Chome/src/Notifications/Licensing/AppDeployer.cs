@@ -83,7 +83,7 @@ namespace Sellevan.Chome.Notifications.Licensing
                 var result = CrestronZIP.Unzip(zipPath, stagingDir);
                 if (result != CrestronZIP.ResultCode.ZR_OK)
                 {
-                    CrestronConsole.PrintLine("[Notifications] Could not extract " + componentId + ": " + result);
+                    CrestronConsole.PrintLine(LogPrefix + "Could not extract " + componentId + ": " + result);
                     return;
                 }
 
@@ -129,7 +129,7 @@ namespace Sellevan.Chome.Notifications.Licensing
             }
             catch (Exception ex)
             {
-                CrestronConsole.PrintLine("[Notifications] Could not clear " + directory + ": " + ex.GetBaseException().Message);
+                CrestronConsole.PrintLine(LogPrefix + "Could not clear " + directory + ": " + ex.GetBaseException().Message);
             }
             Directory.CreateDirectory(directory);
         }
@@ -176,7 +176,7 @@ namespace Sellevan.Chome.Notifications.Licensing
             {
                 if (stream == null)
                 {
-                    CrestronConsole.PrintLine("[Notifications] Embedded app '" + resourceName
+                    CrestronConsole.PrintLine(LogPrefix + "Embedded app '" + resourceName
                         + "' not found in " + assembly.GetName().Name
                         + ". Resources present: " + string.Join(", ", assembly.GetManifestResourceNames()));
                     return false;
