@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using Crestron.SimplSharp;
 using Crestron.SimplSharp.WebScripting;
@@ -135,13 +136,13 @@ namespace Sellevan.Crestron.Cws
                     // Check the file at most once a second.
                     _settingsCheckedAt = stamp;
 
-                    DateTime periodStamp = StampOf(_settingsPath);
+                    DateTime fileStamp = StampOf(_settingsPath);
                     // Only the last write time is compared, not the content. A file that appears
                     // or disappears also counts as a change, because a missing file stamps as
                     // DateTime.MinValue.
-                    if (periodStamp != _settingsStamp)
+                    if (fileStamp != _settingsStamp)
                     {
-                        _settingsStamp = periodStamp;
+                        _settingsStamp = fileStamp;
                         SecuritySettings settings = SecuritySettings.Load(_settingsPath);
 
                         // Only these two flags make the event fire and the log entry appear. Other
@@ -450,13 +451,13 @@ namespace Sellevan.Crestron.Cws
 
             // The same-origin check only applies to sign-in routes. For other access levels this
             // argument is always true.
-            bool signalMayPass = routeHandler.Access != RouteAccess.Session
+            bool sameOrigin = routeHandler.Access != RouteAccess.Session
                                  || SameOrigin(context);
 
             var decision = RouteGate.Decide(
                 routeHandler.Access,
                 session != null,
-                signalMayPass,
+                sameOrigin,
                 request.UserHostAddress,
                 RequireSignIn);
 
@@ -611,10 +612,10 @@ namespace Sellevan.Crestron.Cws
                 // A cookie set with Secure can only be cleared over HTTPS, so it is only cleared
                 // then. The plain HTTP cookie is cleared on every sign-out.
                 context.Response.Headers.Add("Set-Cookie",
-                    "sellevan_session=; Path=/; HttpOnly; Secure; SameSite=Strict; Max-Age=0");
+                    SessionPolicy.CookieName + "=; Path=/; HttpOnly; Secure; SameSite=Strict; Max-Age=0");
             }
             context.Response.Headers.Add("Set-Cookie",
-                "sellevan_session_http=; Path=/; HttpOnly; SameSite=Strict; Max-Age=0");
+                SessionPolicy.HttpCookieName + "=; Path=/; HttpOnly; SameSite=Strict; Max-Age=0");
 
             WriteJson(context, 200, ApiStatus.success, new Dictionary<string, object> { { "signedIn", false } });
         }
@@ -775,12 +776,12 @@ namespace Sellevan.Crestron.Cws
                 return null;
             }
 
-            SessionState session = signIn.ReadSession(CookieValue(context, "sellevan_session"));
+            SessionState session = signIn.ReadSession(CookieValue(context, SessionPolicy.CookieName));
             // The plain HTTP cookie is only honoured while sign-in over HTTP is allowed. Turning
             // that setting off ends HTTP sessions at the next request.
             if (session == null && AllowHttp)
             {
-                session = signIn.ReadSession(CookieValue(context, "sellevan_session_http"));
+                session = signIn.ReadSession(CookieValue(context, SessionPolicy.HttpCookieName));
             }
             return session;
         }
@@ -865,8 +866,8 @@ namespace Sellevan.Crestron.Cws
             // Two cookies on two names: an HTTPS connection and a plain HTTP one keep their
             // own session.
             string name = context.Request.IsSecureConnection
-                ? "sellevan_session"
-                : "sellevan_session_http";
+                ? SessionPolicy.CookieName
+                : SessionPolicy.HttpCookieName;
 
             // HttpOnly keeps the token away from page scripts. SameSite=Strict stops it being sent
             // on requests that start from another site.
@@ -926,9 +927,7 @@ namespace Sellevan.Crestron.Cws
             // SELLEVAN " and "SELLEVAN" compare equal downstream.
             string[] groups = result.Groups == null
                 ? new string[0]
-                : System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(
-                    System.Linq.Enumerable.Where<string>(result.Groups, g => g != null),
-                    g => g.Trim()));
+                : result.Groups.Where(g => g != null).Select(g => g.Trim()).ToArray();
 
             return new CredentialCheck(result.Authenticated, result.Access, groups);
         }
