@@ -39,16 +39,16 @@ namespace Sellevan.Core.Data
             {
                 var filter = Filters[i];
                 //Determine if the value is an array, which should use the 'IN' operation, else default to EQUALS operation.
-                var arrayVal = filter.Value as object[];
-                if (arrayVal != null)
+                var arrayValue = filter.Value as object[];
+                if (arrayValue != null)
                 {
                     clause.Append($"{filter.BuildPropertyString()} IN (");
-                    for (var j = 0; j < arrayVal.Length; j++)
+                    for (var j = 0; j < arrayValue.Length; j++)
                     {
                         // Parameters are numbered from 0 in order, e.g. three values on @Id give
                         // "Id IN (@Id0,@Id1,@Id2)". This numbering must match Parameterize.
-                        clause.Append($"{string.Format("{0}{1}", filter.Parameter, j)}");
-                        if (j < arrayVal.Length - 1)
+                        clause.Append(string.Format("{0}{1}", filter.Parameter, j));
+                        if (j < arrayValue.Length - 1)
                         {
                             clause.Append(",");
                         }
@@ -90,7 +90,7 @@ namespace Sellevan.Core.Data
                 var sort = Sorts[i];
                 if (sort != null)
                 {
-                    clause.Append($"{string.Format("{0} {1}", sort.BuildPropertyString(), sort.IsAscending ? "ASC" : "DESC")}");
+                    clause.Append(string.Format("{0} {1}", sort.BuildPropertyString(), sort.IsAscending ? "ASC" : "DESC"));
                     // A separator follows only when a later sort is non-null, so a null at the end
                     // leaves no trailing ", ".
                     if (Sorts.Skip(i + 1).Any(s => s != null))

@@ -5,7 +5,7 @@ namespace Sellevan.Core.Data
     /// <summary>
     /// One equality or IN condition used by QueryOptions.WhereClause.
     /// </summary>
-    [SerializableAttribute]
+    [Serializable]
     public class FilterField : DatabaseField
     {
         /// <summary>

@@ -24,7 +24,7 @@ namespace Sellevan.Core.Data
             {
                 // Reads the JsonProperty path out of the JSON in column FieldName, e.g.
                 // json_extract(Data, '$.name').
-                return $"{string.Format("json_extract({0}, '$.{1}')", FieldName, JsonProperty)}";
+                return string.Format("json_extract({0}, '$.{1}')", FieldName, JsonProperty);
             }
 
             return FieldName;

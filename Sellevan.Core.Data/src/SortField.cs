@@ -2,7 +2,7 @@ using System;
 
 namespace Sellevan.Core.Data
 {
-    [SerializableAttribute]
+    [Serializable]
     public class SortField : DatabaseField
     {
         /// <summary>
