@@ -75,7 +75,7 @@ namespace Sellevan.Notifications.Engine.Api
             };
 
             // The send route takes no prefix and a body of at most 64 KB.
-            Add(SendRouteName, 65536, Send, "GET", "POST");
+            Add(SendRouteName, SendRoute.MaxBodyBytes, Send, "GET", "POST");
             Add(prefix + "version", 0, r => Success(new { version = _host.DriverVersion }), "GET");
             Add(prefix + "status", 0, r => Success(_host.GetStatus()), "GET");
             Add(prefix + "event-log", 0, r => Success(_host.GetEventLog()), "GET");
@@ -232,7 +232,7 @@ namespace Sellevan.Notifications.Engine.Api
             if (asked == null && problem != null) return JSend(400, "fail", problem);
 
             // No id marks the whole inbox read.
-            int? id = asked == null ? (int?)null : asked.Id;
+            int? id = asked?.Id;
             // The id is checked first so an unknown id gives a 404 instead of a count of 0.
             if (id.HasValue && !_host.GetInbox().Messages.Any(m => m.Id == id.Value))
                 return JSend(404, "fail", "There is no message " + id.Value + " in the inbox.");
