@@ -121,8 +121,9 @@ namespace Sellevan.Notifications.Engine.Api
                 if (!_routes.TryGetValue(route ?? string.Empty, out r))
                     return JSend(404, "fail", "There is no such route.");
 
-                // A request without a method is treated as GET.
+                // A request without a method is treated as GET, by the handlers too.
                 string method = (request.Method ?? "GET").ToUpperInvariant();
+                request.Method = method;
                 if (!r.Methods.Contains(method))
                     return JSend(405, "fail", "Use " + string.Join(" or ", r.Methods) + ".");
 
@@ -176,9 +177,8 @@ namespace Sellevan.Notifications.Engine.Api
 
         private ApiAnswer Tile(ApiRequest request)
         {
-            // Tile is reached only by GET, PUT or POST, so anything but GET is a write; no method
-            // is a GET, as in Handle.
-            if ((request.Method ?? "GET").Equals("GET", StringComparison.OrdinalIgnoreCase))
+            // Tile is reached only by GET, PUT or POST, so anything but GET is a write.
+            if (request.Method.Equals("GET", StringComparison.OrdinalIgnoreCase))
                 return Success(_host.GetTileSettings());
 
             string problem;
@@ -190,7 +190,7 @@ namespace Sellevan.Notifications.Engine.Api
 
         private ApiAnswer Config(ApiRequest request)
         {
-            if ((request.Method ?? "GET").Equals("GET", StringComparison.OrdinalIgnoreCase))
+            if (request.Method.Equals("GET", StringComparison.OrdinalIgnoreCase))
                 return Success(_host.GetConfig());
 
             string problem;
